@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Drawing;
+using System.Drawing.Imaging;
+
+namespace Evtarel.Bvets.Converter
+{
+    public class TextureConverter
+    {
+        public static string GetDestinationFileName(string path, Color transparentColor)
+        {
+            if (path == null || path.Length == 0)
+            {
+                return string.Empty;
+            }
+
+            string name_e = Path.GetFileNameWithoutExtension(path);
+            // アルファパターンを表す場合はファイル名にマスクカラーを付加
+            if (transparentColor.A != 0)
+            {
+                int rgb_val = transparentColor.ToArgb() & 0xffffff;
+                name_e += "_" + ((rgb_val != 0) ? rgb_val.ToString("X6") : "0");
+            }
+            // ここまでの規則にあてはめて、出力ファイル名を返す。
+            return name_e + ".png";
+        }
+
+        // 第二引数は、変換後のファイル名を含むフルパス
+        public static void ConvertTextureFile(string sourcePath,
+            string destinationPath,
+            Color transparentColor)
+        {
+            using (Bitmap bitmap = new Bitmap(sourcePath))
+            {
+                // マスクカラーをステンシル色に設定
+                if (transparentColor.A != 0)
+                {
+                    Color c = transparentColor;
+                    // For paletted images, the mask is snapped to the nearest palette entry by RGB
+                    // distance, so MakeTransparent hits a colour that is actually used.
+                    if (bitmap.Palette.Entries.Length > 0 && bitmap.Palette.Entries.Length <= 256)
+                    {
+                        double minDifference = Double.MaxValue;
+                        for (int i = 0; i < bitmap.Palette.Entries.Length; i++)
+                        {
+                            int dR = Math.Abs(bitmap.Palette.Entries[i].R - c.R);
+                            int dG = Math.Abs(bitmap.Palette.Entries[i].G - c.G);
+                            int dB = Math.Abs(bitmap.Palette.Entries[i].B - c.B);
+                            double d = Math.Sqrt(dR * dR + dG * dG + dB * dB);
+                            if (d < minDifference)
+                            {
+                                minDifference = d;
+                                transparentColor = bitmap.Palette.Entries[i];
+                            }
+                        }
+                    }
+                    bitmap.MakeTransparent(transparentColor);
+                }
+
+                // 出力先にファイルを生成する。
+                string sd = Path.GetDirectoryName(destinationPath);
+                if (!Directory.Exists(sd))
+                {
+                    Directory.CreateDirectory(sd);
+                }
+                bitmap.Save(destinationPath, ImageFormat.Png);
+            }
+        }
+    }
+}
