@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using Evtarel.Parse;
+using Evtarel.Bvets.Parsing;
+using Evtarel.Bvets.Converter;
 using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
@@ -262,7 +263,7 @@ namespace Evtarel.Bve.Converter {
 						// i counts source lines for warnings. It is bumped before each ReadLine,
 						// so it names the line just read.
 						int i = 1;
-						string parentheses = Parser.ExtractStatment(sr.ReadLine());
+						string parentheses = Parser.ExtractStatement(sr.ReadLine());
 						string key, value;
 						string key2, val2;
 
@@ -276,7 +277,7 @@ namespace Evtarel.Bve.Converter {
 									// 視点
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatment(sr.ReadLine());
+										parentheses = Parser.ExtractStatement(sr.ReadLine());
 
 										// A line starting with '[' ends the current section. Null
 										// means end of file.
@@ -287,13 +288,13 @@ namespace Evtarel.Bve.Converter {
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatment(parentheses, out key, out value);
+										Parser.SplitStatement(parentheses, out key, out value);
 										switch (key) {
 											case "pitch": // 傾きによる針移動補正
 												translationY = val(value);
 												break;
 											default:
-												form.AddWarning("Invalid syntax '{0}': {1} (line {2})", parentheses, filename, i);
+												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
 												break;
 										}
 									}
@@ -303,7 +304,7 @@ namespace Evtarel.Bve.Converter {
 									// パネル
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatment(sr.ReadLine());
+										parentheses = Parser.ExtractStatement(sr.ReadLine());
 
 										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
 											break;
@@ -312,10 +313,10 @@ namespace Evtarel.Bve.Converter {
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatment(parentheses, out key, out value);
+										Parser.SplitStatement(parentheses, out key, out value);
 										switch (key) {
 											// Keys here are compared case-sensitively against the
-											// raw key from SplitStatment, while section headers
+											// raw key from SplitStatement, while section headers
 											// are lowercased.
 											case "background":
 												// ディフォルトビットマップ
@@ -323,7 +324,7 @@ namespace Evtarel.Bve.Converter {
 												panel.picture = Image.FromFile(Path.Combine(directory, panel.filename));
 												break;
 											default:
-												form.AddWarning("Invalid syntax '{0}': {1} (line {2})", parentheses, filename, i);
+												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
 												break;
 										}
 									}
@@ -342,7 +343,7 @@ namespace Evtarel.Bve.Converter {
 
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatment(sr.ReadLine());
+										parentheses = Parser.ExtractStatement(sr.ReadLine());
 
 										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[') {
 											// Scaling happens only once the section ends, so a
@@ -357,7 +358,7 @@ namespace Evtarel.Bve.Converter {
 										if (parentheses.Length == 0)
 											continue;
 
-										Parser.SplitStatment(parentheses, out key, out value);
+										Parser.SplitStatement(parentheses, out key, out value);
 
 										// 「代入文」を解釈
 										switch (key) {
@@ -443,7 +444,7 @@ namespace Evtarel.Bve.Converter {
 														break;
 
 													default:
-														form.AddWarning("Invalid syntax '{0}': {1} (line {2})", parentheses, filename, i);
+														form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
 														break;
 												}
 
@@ -511,7 +512,7 @@ namespace Evtarel.Bve.Converter {
 									speedometer.zeropos = 60;
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatment(sr.ReadLine());
+										parentheses = Parser.ExtractStatement(sr.ReadLine());
 
 										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
 											break;
@@ -522,7 +523,7 @@ namespace Evtarel.Bve.Converter {
 										// key2/val2 are used here, and value is copied for the
 										// center case so the shared SplitLeft/SplitRight lines can
 										// stay the same.
-										Parser.SplitStatment(parentheses, out key2, out val2);
+										Parser.SplitStatement(parentheses, out key2, out val2);
 
 										// 「代入文」を解釈
 										switch (key2) {
@@ -588,7 +589,7 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												form.AddWarning("Invalid syntax '{0}': {1} (line {2})", parentheses, filename, i);
+												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
 												break;
 										}
 									}
@@ -598,7 +599,7 @@ namespace Evtarel.Bve.Converter {
 								case "[pilotlamp]":
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatment(sr.ReadLine());
+										parentheses = Parser.ExtractStatement(sr.ReadLine());
 										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
 											break;
 
@@ -606,7 +607,7 @@ namespace Evtarel.Bve.Converter {
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatment(parentheses, out key, out value);
+										Parser.SplitStatement(parentheses, out key, out value);
 										switch (key) {
 											case "点灯":
 											case "turnon":
@@ -630,7 +631,7 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												form.AddWarning("Invalid syntax '{0}': {1} (line {2})", parentheses, filename, i);
+												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
 												break;
 										}
 									}
@@ -640,7 +641,7 @@ namespace Evtarel.Bve.Converter {
 								case "[watch]":
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatment(sr.ReadLine());
+										parentheses = Parser.ExtractStatement(sr.ReadLine());
 										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
 											break;
 
@@ -648,7 +649,7 @@ namespace Evtarel.Bve.Converter {
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatment(parentheses, out key, out value);
+										Parser.SplitStatement(parentheses, out key, out value);
 										switch (key) {
 											case "背景":
 											case "background":
@@ -678,7 +679,7 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												form.AddWarning("Invalid syntax '{0}': {1} (line {2})", parentheses, filename, i);
+												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
 												break;
 										}
 									}
@@ -688,7 +689,7 @@ namespace Evtarel.Bve.Converter {
 									// ブレーキ段表示装置
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatment(sr.ReadLine());
+										parentheses = Parser.ExtractStatement(sr.ReadLine());
 										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
 											break;
 
@@ -696,7 +697,7 @@ namespace Evtarel.Bve.Converter {
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatment(parentheses, out key, out value);
+										Parser.SplitStatement(parentheses, out key, out value);
 										switch (key) {
 											case "image":
 												brakeIndicator.filename = Parser.AddExtension(value, ".bmp");
@@ -713,7 +714,7 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												form.AddWarning("Invalid syntax '{0}': {1} (line {2})", parentheses, filename, i);
+												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
 												break;
 										}
 									}
@@ -723,7 +724,7 @@ namespace Evtarel.Bve.Converter {
 									// デジタル数字
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatment(sr.ReadLine());
+										parentheses = Parser.ExtractStatement(sr.ReadLine());
 										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
 											break;
 
@@ -731,7 +732,7 @@ namespace Evtarel.Bve.Converter {
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatment(parentheses, out key, out value);
+										Parser.SplitStatement(parentheses, out key, out value);
 										switch (key) {
 											case "number":
 												digitNum.filename = Parser.AddExtension(value, ".bmp");
@@ -749,7 +750,7 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												form.AddWarning("Invalid syntax '{0}': {1} (line {2})", parentheses, filename, i);
+												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
 												break;
 										}
 									}
@@ -760,11 +761,11 @@ namespace Evtarel.Bve.Converter {
 								default:
 									// 不明な行
 									if (parentheses.Length >= 1 && parentheses[0] == '[') {
-										form.AddWarning("Invalid syntax '{0}': {1} (line {2})", parentheses, filename, i);
+										form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
 									}
 
 									i++;
-									parentheses = Parser.ExtractStatment(sr.ReadLine());
+									parentheses = Parser.ExtractStatement(sr.ReadLine());
 
 									break;
 							}
@@ -774,7 +775,7 @@ namespace Evtarel.Bve.Converter {
 			} catch (Exception ex) {
 				// Any error, such as a missing file, an unreadable bitmap or a bad value, ends
 				// reading at that point. Fields parsed so far are kept.
-				form.AddWarning("{0}: {1}'", ex.Message, filename);
+				form.AddWarning(ex.Message, filename);
 			}
 
 			// Without a background entry, panel.bmp in the same directory is loaded. Unlike the

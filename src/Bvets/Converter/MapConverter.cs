@@ -6,6 +6,7 @@ using Microsoft.VisualBasic;
 using System.Globalization;
 
 using Evtarel.Bvets.Parsing;
+using Evtarel.Bve.Converter;
 
 namespace Evtarel.Bvets.Converter
 {

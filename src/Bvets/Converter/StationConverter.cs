@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using Evtarel.Bvets.Parsing;
 
 namespace Evtarel.Bvets.Converter
 {

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Drawing.Drawing2D;
 using Microsoft.VisualBasic;
 using Evtarel.Bvets.Parsing;
+using Evtarel.Bve.Converter;
 
 namespace Evtarel.Bvets.Converter
 {
@@ -69,7 +70,7 @@ namespace Evtarel.Bvets.Converter
 			notch.Convert(Spec, outDirectory);
 
 			MotorNoiseConverter notcNois = new MotorNoiseConverter(form);
-			notcNois.Convert(Spec, outDirectory, "sound.cfg");
+			notcNois.Convert(Spec, outDirectory, "Sound.cfg");
 
 			// An ats.cfg in the source folder supplies the plugin path from its first line;
 			// without it, a bundled DLL is copied in.
