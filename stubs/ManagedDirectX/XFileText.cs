@@ -119,10 +119,11 @@ template Mesh { <3D82AB44-62DA-11cf-AB39-0020AF71E433> DWORD nVertices; array Ve
 				else
 				{
 					XMember member = new XMember();
-					if (token == "array") token = tokens.Next();
+					bool array = token == "array";
+					if (array) token = tokens.Next();
 					member.Type = token;
 					member.Name = tokens.Next();
-					if (tokens.Peek() == "[")
+					if (array)
 					{
 						tokens.Next();
 						member.Dimension = tokens.Next();

@@ -199,7 +199,9 @@ namespace Evtarel.Bve.Converter {
 			// Each image is drawn onto its own full-panel-sized scratch bitmap. This lets
 			// TransparentBlt copy it 1:1 to the same coordinates on the target DC.
 			Bitmap dest = new Bitmap(w, h);
-			dest.SetResolution(img.HorizontalResolution, img.VerticalResolution);
+			// Under Mono a BMP's resolution reads as 0, which SetResolution refuses; the copy then
+			// keeps its own, and DrawImage still draws the image at its size in pixels.
+			if (img.HorizontalResolution > 0) dest.SetResolution(img.HorizontalResolution, img.VerticalResolution);
 
 			Graphics tar = Graphics.FromImage(dest);
 			// The pure blue fill marks every pixel that the image does not cover as transparent.
@@ -801,7 +803,7 @@ namespace Evtarel.Bve.Converter {
 				return (Image)imgSrc.Clone();
 
 			Bitmap imgDest = new Bitmap(wdest, hdest);
-			imgDest.SetResolution(imgSrc.HorizontalResolution, imgSrc.VerticalResolution);
+			if (imgSrc.HorizontalResolution > 0) imgDest.SetResolution(imgSrc.HorizontalResolution, imgSrc.VerticalResolution);
 			Graphics tar = Graphics.FromImage(imgDest);
 			tar.Clear(Color.FromArgb(0, 0, 255));
 			tar.DrawImage(imgSrc, 0, 0);
@@ -826,11 +828,11 @@ namespace Evtarel.Bve.Converter {
 			int hPower = texsize(bi.picture.Height * nPower);
 
 			Bitmap line = new Bitmap(bi.Interval, bi.picture.Height);
-			line.SetResolution(bi.picture.HorizontalResolution, bi.picture.VerticalResolution);
+			if (bi.picture.HorizontalResolution > 0) line.SetResolution(bi.picture.HorizontalResolution, bi.picture.VerticalResolution);
 			Graphics gline = Graphics.FromImage(line);
 
 			imgBrake = new Bitmap(wBrake, hBrake);
-			imgBrake.SetResolution(bi.picture.HorizontalResolution, bi.picture.VerticalResolution);
+			if (bi.picture.HorizontalResolution > 0) imgBrake.SetResolution(bi.picture.HorizontalResolution, bi.picture.VerticalResolution);
 			Graphics img = Graphics.FromImage(imgBrake);
 			img.Clear(Color.FromArgb(0, 0, 255));
 
@@ -843,7 +845,7 @@ namespace Evtarel.Bve.Converter {
 			img.Dispose();
 
 			imgPower = new Bitmap(wBrake, hPower);
-			imgPower.SetResolution(bi.picture.HorizontalResolution, bi.picture.VerticalResolution);
+			if (bi.picture.HorizontalResolution > 0) imgPower.SetResolution(bi.picture.HorizontalResolution, bi.picture.VerticalResolution);
 			Graphics img2 = Graphics.FromImage(imgPower);
 			img2.Clear(Color.FromArgb(0, 0, 255));
 
@@ -868,7 +870,7 @@ namespace Evtarel.Bve.Converter {
 			// The panel texture is always 512 wide. Its height is 256, or 512 when the picture is
 			// taller than 256. The picture is drawn unscaled at the top-left.
 			Bitmap img = new Bitmap(512, (panel.picture.Height > 256) ? 512 : 256);
-			img.SetResolution(panel.picture.HorizontalResolution, panel.picture.VerticalResolution);
+			if (panel.picture.HorizontalResolution > 0) img.SetResolution(panel.picture.HorizontalResolution, panel.picture.VerticalResolution);
 			Graphics imgGra = Graphics.FromImage(img);
 			imgGra.Clear(Color.FromArgb(0, 0, 255));
 			imgGra.DrawImage(panel.picture, 0, 0);

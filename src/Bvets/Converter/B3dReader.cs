@@ -190,7 +190,7 @@ namespace Evtarel.Bvets.Converter
 							string textureFile = parms[0].Trim();
 							if (textureFile.Length == 0 || data.Faces.Count <= faceIndexOffset) break;
 							if (!File.Exists(Parser.CombinePath(Path.GetDirectoryName(filePath), textureFile))) {
-								form.AddWarning(string.Format("{0} '{1}'", new FileNotFoundException().Message, functionName), filePath, count);
+								form.AddWarning(string.Format("{0} '{1}'", new FileNotFoundException().Message, textureFile), filePath, count);
 							}
 							for (int i = faceIndexOffset; i < data.Faces.Count; i++) {
 								data.Faces[i].TextureFile = textureFile;

@@ -91,19 +91,6 @@ namespace Evtarel.Bvets.Converter
 			using (FileStream fs = new FileStream(refPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			using (StreamReader sr = new StreamReader(fs, System.Text.Encoding.GetEncoding("Shift_JIS")))
 			{
-				// Slot 0 is always speed 0. Other slots are written as null until route.signal
-				// sets them.
-				signalSpeeds[0] = 0.0f;
-				String signalSpeedString = String.Empty;
-				Int32 i = 0;
-				for (; ; )
-				{
-					signalSpeedString += signalSpeeds[i] >= 0.0f ? signalSpeeds[i].ToString(invc) : "null";
-					i++;
-					if (i >= signalSpeeds.Length) break;
-					signalSpeedString += ", ";
-				}
-				this.writter.AddHeader("Section.SetSpeedLimit({0});", signalSpeedString);
 				writter.AddStatment("Legacy.Fog(10000, 20000, 255, 255, 255);");
 				writter.AddStatment("Adhesion.Change(0.35, 0, 0.01);");
 				const Single irr_rate = 1.584893f;
@@ -156,6 +143,19 @@ namespace Evtarel.Bvets.Converter
 						}
 					}
 				}
+				// The header is written once the whole route is read, so every route.signal reaches it.
+				// Slot 0 is always speed 0. Other slots are written as null unless route.signal sets them.
+				signalSpeeds[0] = 0.0f;
+				String signalSpeedString = String.Empty;
+				Int32 i = 0;
+				for (; ; )
+				{
+					signalSpeedString += signalSpeeds[i] >= 0.0f ? signalSpeeds[i].ToString(invc) : "null";
+					i++;
+					if (i >= signalSpeeds.Length) break;
+					signalSpeedString += ", ";
+				}
+				this.writter.AddHeader("Section.SetSpeedLimit({0});", signalSpeedString);
 			}
 
 			// Four end sections are written 900 m past the end of the last stop, using the last

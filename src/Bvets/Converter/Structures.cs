@@ -244,9 +244,9 @@ namespace Evtarel.Bvets.Converter
 						modelData.Normals.Add(normal);
 
 						var v = new int[] { 2 * i, 2 * i + 1, 2 * (i + 1) + 1, 2 * (i + 1) };
-						// Normal indices wrap at hCount rather than the face count; with hCount 6
-						// faces reuse normals 0–5.
-						var n = (i + 1) % hCount;
+						// The second column takes the next face's normal; the last face wraps to
+						// normal 0.
+						var n = (i + 1) % backgroundFaceCount;
 						var u = new int[] { i, i, n, n };
 
 						modelData.Faces.Add(new FaceData(v, u));						

@@ -30,7 +30,8 @@ namespace Evtarel.Bvets.Converter
             string destinationPath,
             Color transparentColor)
         {
-            using (Bitmap bitmap = new Bitmap(sourcePath))
+            // System.Drawing takes no backslashes under Mono, so the paths get native separators.
+            using (Bitmap bitmap = new Bitmap(sourcePath.Replace('\\', Path.DirectorySeparatorChar)))
             {
                 // マスクカラーをステンシル色に設定
                 if (transparentColor.A != 0)
@@ -63,7 +64,7 @@ namespace Evtarel.Bvets.Converter
                 {
                     Directory.CreateDirectory(sd);
                 }
-                bitmap.Save(destinationPath, ImageFormat.Png);
+                bitmap.Save(destinationPath.Replace('\\', Path.DirectorySeparatorChar), ImageFormat.Png);
             }
         }
     }

@@ -58,7 +58,9 @@ namespace Evtarel.Bvets.Parsing
         public static string ExtractStatement( string s, string comment )
         {
             // Everything from the first comment marker on is dropped, so a ';' inside a value also
-            // cuts it off.
+            // cuts it off. A null line, the end of a file read with ReadLine, stays null.
+            if ( s == null )
+                return null;
             return SplitLeft( s, comment ).Trim();
         }
 
