@@ -32,6 +32,9 @@ namespace Evtarel.Bvets.Converter
         {
             // System.Drawing takes no backslashes under Mono, so the paths get native separators.
             using (Bitmap bitmap = new Bitmap(sourcePath.Replace('\\', Path.DirectorySeparatorChar)))
+            // Mono makes only a 32-bit ARGB bitmap transparent, so the pixels are copied to one; the
+            // palette is read from the loaded bitmap.
+            using (Bitmap argbBitmap = new Bitmap(bitmap))
             {
                 // マスクカラーをステンシル色に設定
                 if (transparentColor.A != 0)
@@ -55,7 +58,7 @@ namespace Evtarel.Bvets.Converter
                             }
                         }
                     }
-                    bitmap.MakeTransparent(transparentColor);
+                    argbBitmap.MakeTransparent(transparentColor);
                 }
 
                 // 出力先にファイルを生成する。
@@ -64,7 +67,7 @@ namespace Evtarel.Bvets.Converter
                 {
                     Directory.CreateDirectory(sd);
                 }
-                bitmap.Save(destinationPath.Replace('\\', Path.DirectorySeparatorChar), ImageFormat.Png);
+                argbBitmap.Save(destinationPath.Replace('\\', Path.DirectorySeparatorChar), ImageFormat.Png);
             }
         }
     }
