@@ -37,32 +37,13 @@ namespace Evtarel.Bvets.Converter
 		/// </summary>
 		public MainForm()
 		{
-			Button routeButton = new Button();
-			Button outputButton = new Button();
-			Label routeLabel = new Label();
-			Label outputLabel = new Label();
-
-			routeLabel.Text = "Route file";
-			routeLabel.SetBounds(12, 15, 90, 20);
+			// The size is set before the anchored controls are added, so they keep their bounds.
+			Text = "Route and Train Converter";
+			ClientSize = new Size(577, 424);
 			routeTextBox.Name = "routeTextBox";
-			routeTextBox.SetBounds(105, 12, 410, 23);
-			routeTextBox.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-			routeButton.Name = "routeButton";
-			routeButton.Text = "...";
-			routeButton.SetBounds(525, 11, 40, 25);
-			routeButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-			routeButton.Click += new EventHandler(routeButton_Click);
-
-			outputLabel.Text = "Output folder";
-			outputLabel.SetBounds(12, 47, 90, 20);
 			outputTextBox.Name = "outputTextBox";
-			outputTextBox.SetBounds(105, 44, 410, 23);
-			outputTextBox.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-			outputButton.Name = "outputButton";
-			outputButton.Text = "...";
-			outputButton.SetBounds(525, 43, 40, 25);
-			outputButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-			outputButton.Click += new EventHandler(outputButton_Click);
+			addPathRow("Route file", routeTextBox, 12, new EventHandler(routeButton_Click));
+			addPathRow("Output folder", outputTextBox, 44, new EventHandler(outputButton_Click));
 
 			sortCheckBox.Name = "sortCheckBox";
 			sortCheckBox.Text = "Sort";
@@ -81,10 +62,30 @@ namespace Evtarel.Bvets.Converter
 			logTextBox.SetBounds(12, 112, 553, 300);
 			logTextBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 
-			Text = "Route and Train Converter";
-			ClientSize = new Size(577, 424);
-			Controls.AddRange(new Control[] { routeLabel, routeTextBox, routeButton, outputLabel, outputTextBox, outputButton, sortCheckBox, convertButton, logTextBox });
+			Controls.AddRange(new Control[] { sortCheckBox, convertButton, logTextBox });
 			AcceptButton = convertButton;
+		}
+
+		/// <summary>
+		/// パスの入力欄に、見出しと参照ボタンを付けて配置します。
+		/// </summary>
+		/// <param name="text">見出し</param>
+		/// <param name="textBox">入力欄</param>
+		/// <param name="top">入力欄の上端</param>
+		/// <param name="browse">参照ボタンの処理</param>
+		private void addPathRow(string text, TextBox textBox, int top, EventHandler browse)
+		{
+			Label label = new Label();
+			Button button = new Button();
+			label.Text = text;
+			label.SetBounds(12, top + 3, 90, 20);
+			textBox.SetBounds(105, top, 410, 23);
+			textBox.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+			button.Text = "...";
+			button.SetBounds(525, top - 1, 40, 25);
+			button.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+			button.Click += browse;
+			Controls.AddRange(new Control[] { label, textBox, button });
 		}
 
 		private void routeButton_Click(object sender, EventArgs e)
