@@ -17,6 +17,18 @@ namespace Microsoft.DirectX.Direct3D
 		public string Type;
 		public string Name;
 		public string Dimension;
+
+		/// <summary>
+		/// How many values the member holds: 1, or its array size, a number or the value of the
+		/// earlier member it names.
+		/// </summary>
+		public long Count(Dictionary<string, long> values)
+		{
+			long count;
+			if (Dimension == null) return 1;
+			if (long.TryParse(Dimension, out count)) return count;
+			return values[Dimension];
+		}
 	}
 
 	internal class XTemplate
@@ -317,7 +329,7 @@ template Mesh { <3D82AB44-62DA-11cf-AB39-0020AF71E433> DWORD nVertices; array Ve
 				}
 				else
 				{
-					long count = XFileWriter.Count(member.Dimension, values);
+					long count = member.Count(values);
 					for (long i = 0; i < count; i++) readValue(member.Type, writer);
 				}
 			}
@@ -393,16 +405,6 @@ template Mesh { <3D82AB44-62DA-11cf-AB39-0020AF71E433> DWORD nVertices; array Ve
 			this.templates = templates;
 		}
 
-		/// <summary>
-		/// The size of an array: a number, or the value of the member it names.
-		/// </summary>
-		public static long Count(string dimension, Dictionary<string, long> values)
-		{
-			long count;
-			if (long.TryParse(dimension, out count)) return count;
-			return values[dimension];
-		}
-
 		public string Write(List<XFileSaveData> objects)
 		{
 			text.Append("xof 0302txt 0032\r\n");
@@ -430,7 +432,7 @@ template Mesh { <3D82AB44-62DA-11cf-AB39-0020AF71E433> DWORD nVertices; array Ve
 			Dictionary<string, long> values = new Dictionary<string, long>();
 			foreach (XMember member in template.Members)
 			{
-				long count = member.Dimension == null ? 1 : Count(member.Dimension, values);
+				long count = member.Count(values);
 				List<string> items = new List<string>();
 				for (long i = 0; i < count; i++)
 				{
