@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace Evtarel.Bvets.Converter.Tests
@@ -51,12 +53,26 @@ namespace Evtarel.Bvets.Converter.Tests
 			".FreeObj 0;0;$Rnd(2;2);0;0",
 			"Texture.Background(9).X 2",
 			"310,.SigF 0;0;2;4",
+			"320,.RailType 0;300",
+			"\"Track.Limit(-5;1;0) \"",
 		};
 
+		/// <summary>
+		/// Converts the route on a system whose decimal separator is a comma.
+		/// </summary>
 		static string convert(TestFolder folder, bool sort, out string log)
 		{
 			string routePath = folder.Write("railway\\route\\line\\route.txt", route);
-			log = Window.Convert(routePath, folder.PathOf("out"), sort);
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				log = Window.Convert(routePath, folder.PathOf("out"), sort);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 			return folder.Read("out\\line - route\\Map.txt");
 		}
 
@@ -77,7 +93,7 @@ namespace Evtarel.Bvets.Converter.Tests
 				Assert.Contains("Section.SetSpeedLimit(0, 25, null, ", map);
 				// Statements stay in the order of the route; a distance is written again when it
 				// comes back.
-				Assert.Equal(new[] { "0", "50", "100", "150", "200", "200.5", "200", "275", "300", "1105" }, distances(map));
+				Assert.Equal(new[] { "0", "50", "100", "150", "200", "200.5", "200", "275", "300", "320", "300", "1105" }, distances(map));
 				string[] expected =
 				{
 					"0;", "\tRepeater['Rail0'].Begin0('', 1, 24.99, 25, 'rail0');",
@@ -100,6 +116,10 @@ namespace Evtarel.Bvets.Converter.Tests
 					"300;", "\tTrack['1'].Position(3.8, 0);", "\tRepeater['Rail1'].End();",
 					"\tStructure['tree'].Put('', 2, 0, 0, 0, 0, 0, 1, 24.99);",
 					"\tSignal['Type0'].Put(0, '', 2, 4, 10, 0, 0, 0, 1, 24.99);",
+					// A rail structure index out of range becomes 0, and a negative limit with a
+					// sign, quoted with a trailing space, ends the limit with the end sign.
+					"320;", "\tRepeater['Rail0'].Begin0('', 1, 24.99, 25, 'rail0');", "\tSpeedLimit.End();",
+					"300;", "\tStructure['speedlimend'].Put('', 2.2, 0, 20, 0, 0, 0, 1, 24.99);",
 					"1105;", "\tSection.Begin(255);",
 				};
 				int at = 0;
@@ -121,7 +141,7 @@ namespace Evtarel.Bvets.Converter.Tests
 				string log;
 				string map = convert(folder, true, out log);
 
-				Assert.Equal(new[] { "0", "50", "100", "150", "200", "200.5", "275", "300", "1105" }, distances(map));
+				Assert.Equal(new[] { "0", "50", "100", "150", "200", "200.5", "275", "300", "320", "1105" }, distances(map));
 				Assert.Contains("\tStructure['beacon0'].Put('', 0, 0, 0, 0, 0, 0, 1, 24.99);\n\tPreTrain.Pass('10:01:00');\n200.5;", map);
 			}
 		}

@@ -966,7 +966,7 @@ namespace Evtarel.Bve.Converter
                     if (limitL != 0)//速度制限に供せられる場合
                     {
                         float limitX = 2.2f * limitL;
-                        if (speedLimit != 0)
+                        if (speedLimit > 0)
                         {
                             writeFreeobj("SpeedlimBegin" + cmb[htm], 0, limitX, 0, 0);
                             // Digits are placed from the least significant one, centred on the
@@ -1152,7 +1152,7 @@ namespace Evtarel.Bve.Converter
                 case "railtype":
                     int ope = param(methods[1].Params[0], 0, 0, 15);
                     TrackNode lsh = this.lastRailNode[ope];
-                    lsh.StructIndex = param(methods[1].Params[1], 0);
+                    lsh.StructIndex = param(methods[1].Params[1], 0, 0, 255);
                     if (lsh.Visible)
                     {
                         writeRepeat0(

@@ -138,7 +138,7 @@ namespace Evtarel.Bve.Converter
 					}
 				}
 
-				this.newList["type" + i] = sigs;
+				this.newList["Type" + i] = sigs;
 			}
       }
 
@@ -158,7 +158,7 @@ namespace Evtarel.Bve.Converter
 					this.form.AddProgress("Convert signal glare " + list[i].GlarePath);
 					list2.GlareList = this.convertX(structConv, list[i].GlarePath, "Signal" + i + "G");
 
-					// Only the indexes that have a light and glare source produce an extra entry.
+					// A route signal replaces the default of its index.
 					this.newList["Type" + i] = list2;
 				}
 			}
@@ -173,9 +173,9 @@ namespace Evtarel.Bve.Converter
 				{
 					// A null column inside a list is joined as an empty cell, which keeps the
 					// aspect positions aligned.
-					if (m.Value.LightList != null)
+					if (m.Value.LightList != null || m.Value.GlareList != null)
 					{
-						sw.WriteLine("{0},{1}", m.Key, string.Join(",", m.Value.LightList));
+						sw.WriteLine("{0},{1}", m.Key, string.Join(",", m.Value.LightList ?? new string[0]));
 					}
 					if (m.Value.GlareList != null)
 					{

@@ -80,6 +80,12 @@ namespace Evtarel.Bve.RouteParse
 
 				// (区切り
 				s = s.TrimStart();
+				// Trailing spaces end the statement.
+				if (s.Length == 0)
+				{
+					if (m.MethodName != string.Empty) this.Add(m);
+					return;
+				}
 				switch (s.Substring(0, 1))
 				{
 					// =代入値

@@ -10,6 +10,7 @@ namespace Evtarel.Bve.RouteParse
       /// </summary>
       public const int COUNT = 256;
       private string[] var = new string[VariableReplacer.COUNT];
+      private static System.Random random = new System.Random();
 
       /// <summary>
       /// Strに含まれている変数を置換して返す。
@@ -51,7 +52,7 @@ namespace Evtarel.Bve.RouteParse
                         int c = int.Parse(m.Params[1]);
                         // The upper bound is passed as c + 1, so b is included. For example,
                         // $rnd(1;3) yields 1, 2 or 3.
-                        int k = new System.Random().Next(a, c + 1);
+                        int k = random.Next(a, c + 1);
 
                         s += k.ToString();
                         p = bi + 1;
@@ -69,6 +70,8 @@ namespace Evtarel.Bve.RouteParse
                }
                else
                {
+                  // With no bracket pair after it, the '$' is kept literally.
+                  s += str.Substring(p, i - p + 1);
                   p = i + 1;
                }
             }

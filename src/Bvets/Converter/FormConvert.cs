@@ -35,22 +35,22 @@ namespace Evtarel.Bvets.Converter
         if (bgList[i] != null)
         {
           // Background i is registered under key "Background" + i with its path changed to .x.
-          string newXPath = Path.ChangeExtension(bgList[i].FilePath, "x");
+          string newXPath = Path.ChangeExtension(bgList[i].TexturePath, "x");
           structConv.StructureList["Background" + i.ToString()] = newXPath;
           string exportPath = Parser.CombinePath(structConv.ExportDirectory, newXPath);
-          form.AddProgress("Convert background texture " + bgList[i].FilePath);
+          form.AddProgress("Convert background texture " + bgList[i].TexturePath);
           string newName = string.Empty;//新しいファイル名を取得する。
           try
           {
             // Color.FromArgb(0) has alpha 0, so the background texture is converted without
             // transparency.
-            newName = xfile_parser.convert_texture_file(Parser.CombinePath(structConv.ImportDirectory, bgList[i].FilePath), Path.GetDirectoryName(exportPath), Color.FromArgb(0));
+            newName = xfile_parser.convert_texture_file(Parser.CombinePath(structConv.ImportDirectory, bgList[i].TexturePath), Path.GetDirectoryName(exportPath), Color.FromArgb(0));
           }
           catch (Exception ex)
           {
             // A failed texture conversion leaves newName empty, yet the structure file is still
             // written with an empty texture name.
-            form.AddWarning(ex.Message, Path.GetFileName(bgList[i].FilePath));
+            form.AddWarning(ex.Message, Path.GetFileName(bgList[i].TexturePath));
           }
           form.AddProgress("Creating background structure " + exportPath);
           try
@@ -153,9 +153,8 @@ namespace Evtarel.Bvets.Converter
             }
           }
         }
-        // Default keys use lower-case "type" while converted signals use "Type", so both appear in
-        // the list sorted by ordinal case.
-        newList["type" + i.ToString()] = tmpSigns;
+        // Default keys use the same "Type" as converted signals, which replace them.
+        newList["Type" + i.ToString()] = tmpSigns;
       }
     }//createDefault
 
@@ -186,9 +185,9 @@ namespace Evtarel.Bvets.Converter
         writer.WriteLine("BveTs Signal Aspects List 2.00:{0}", Encoding.Default.WebName);
         foreach (KeyValuePair<string, Signs> signsPair in newList)
         {
-          if (signsPair.Value.LightList != null)
+          if (signsPair.Value.LightList != null || signsPair.Value.GlareList != null)
           {
-            writer.WriteLine(signsPair.Key + "," + string.Join(",", signsPair.Value.LightList));
+            writer.WriteLine(signsPair.Key + "," + string.Join(",", signsPair.Value.LightList ?? new string[0]));
           }
           if (signsPair.Value.GlareList != null)
           {

@@ -1045,7 +1045,7 @@ namespace Evtarel.Bvets.Converter
 					// A side of 0 means no sign is drawn. The limit itself is still written.
 					if (in_x_limit == 0) break;
 					Single in_loc_limit = 2.2f * in_x_limit;
-					if (in_int_limit != 0)
+					if (in_int_limit > 0)
 					{
 						writeFreeobj("speedlim" + direction_limit[in_y_limit], 0, in_loc_limit, 0.0f, 0.0f);
 						// digitCount is the number of digits minus one. Digits are placed from the
@@ -1200,7 +1200,7 @@ namespace Evtarel.Bvets.Converter
 				case "railtype":
 					Int32 rt_track_index = param(methods[1].Params[0], 0, 0, 15);
 					TrackNode rt_lastNode = lastRailNode[rt_track_index];
-					rt_lastNode.StructIndex = param(methods[1].Params[1], 0);
+					rt_lastNode.StructIndex = param(methods[1].Params[1], 0, 0, 255);
 					if (rt_lastNode.Visible != false) writeRepeat0("Rail" + rt_track_index.ToString(invc), keysRail[rt_lastNode.StructIndex], rt_track_index);
 
 					// Rolling and flange noise follow track 0 only. Other tracks change only their

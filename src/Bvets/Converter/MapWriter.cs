@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace Evtarel.Bvets.Converter
@@ -92,7 +93,7 @@ namespace Evtarel.Bvets.Converter
 			// distance share a single line. Statements are kept in call order.
 			if (this.currentDistance != this.oldDistance)
 			{
-				this.body += this.currentDistance.ToString() + ";\r\n";
+				this.body += this.currentDistance.ToString(CultureInfo.InvariantCulture) + ";\r\n";
 			}
 			this.body += "\t" + statment + "\r\n";
 
@@ -118,7 +119,7 @@ namespace Evtarel.Bvets.Converter
 			sw.Write(header);
 			foreach (KeyValuePair<double, string> pair in this.bodyList)
 			{
-				sw.Write(pair.Key.ToString() + ";\r\n");
+				sw.Write(pair.Key.ToString(CultureInfo.InvariantCulture) + ";\r\n");
 				sw.Write(pair.Value);
 			}
 			sw.Close();

@@ -50,6 +50,12 @@ namespace Evtarel.Bvets.Converter
                 }
 
                 element = element.TrimStart();
+                // Trailing spaces end the statement.
+                if (element.Length == 0)
+                {
+                    if (method.MethodName != string.Empty) Add(method);
+                    return;
+                }
 
                 switch (element.Substring(0, 1))
                 {

@@ -323,9 +323,9 @@ namespace Evtarel.Bvets.Converter
 						}
 					}
 				}
-				// Built-in types use lowercase "type" keys and route signals use "Type"; the
-				// SortedList keeps both sets without collision.
-				lightGlares["type" + objectIndex] = sign;
+				// Built-in types take the same "Type" keys as route signals, so a route signal of
+				// the same index replaces its default.
+				lightGlares["Type" + objectIndex] = sign;
 			}
 
 			for (int signalIndex = 0; signalIndex < SignalList.Length; signalIndex++)
@@ -355,8 +355,10 @@ namespace Evtarel.Bvets.Converter
 
 				foreach (KeyValuePair<string, Signs> pair in lightGlares)
 				{
-					if (pair.Value.LightList != null)
-						outsigs.WriteLine(pair.Key + "," + string.Join(",", pair.Value.LightList));
+					// A type with glare but no light still gets its key row, so the glare row
+					// stays with its own type.
+					if (pair.Value.LightList != null || pair.Value.GlareList != null)
+						outsigs.WriteLine(pair.Key + "," + string.Join(",", pair.Value.LightList ?? new string[0]));
 
 					if (pair.Value.GlareList != null)
 						outsigs.WriteLine("," + string.Join(",", pair.Value.GlareList));
