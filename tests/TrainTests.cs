@@ -1,5 +1,7 @@
+using System;
 using System.Drawing;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Evtarel.Bvets.Converter.Tests
@@ -77,6 +79,9 @@ namespace Evtarel.Bvets.Converter.Tests
 					"[Needle]\nLocation = 400, 150\nSubject = hour\n", "[PilotLamp]\nSubject = door\nLocation = 200, 50\n",
 					"[DigitalNumber]\nSubject = brake\n", "[DigitalNumber]\nSubject = kmphd2\nLocation = 50, 50\n" })
 					Assert.Contains(section, panel);
+				// A gauge without a cover gives the section before it no layer line.
+				foreach (string section in panel.Split(new[] { "\n[" }, StringSplitOptions.None))
+					Assert.True(Regex.Matches(section, "^Layer = ", RegexOptions.Multiline).Count <= (section.StartsWith("This]") ? 0 : 1), section);
 				// The gauge backgrounds are merged into the panel image, their blue left out.
 				using (Bitmap image = new Bitmap(folder.PathOf("out\\line - route\\mytrain\\D3D\\panel.bmp")))
 				{
@@ -86,6 +91,27 @@ namespace Evtarel.Bvets.Converter.Tests
 					Assert.Equal(Color.Olive.ToArgb(), image.GetPixel(205, 55).ToArgb());
 				}
 				Assert.True(File.Exists(folder.PathOf("out\\line - route\\mytrain\\D3D\\speed.bmp")));
+			}
+		}
+
+		[Fact]
+		public void TrainDataWithTrailingCommasAndFewerCurvesThanNotchesConverts()
+		{
+			using (TestFolder folder = new TestFolder())
+			{
+				string routePath = writeRoute(folder, "BVE1220000");
+				folder.Write("Train\\mytrain\\train.dat", "BVE1220000",
+					"#ACCELERATION", "1.0,1.0,20,40,0.99,", "3.0,3.0,35,60,0.99,", "#DECELERATION", "4.0",
+					"#HANDLE", "0", "4", "7", "1", "#MOTOR_P1", "0,100,127,", "0,120,100,", "1,80,64,", "#");
+
+				string log = Window.Convert(routePath, folder.PathOf("out"), false);
+
+				// The top notch takes the last curve, and the file is written to its end.
+				string parameters = folder.Read("out\\line - route\\mytrain\\Parameters.txt");
+				Assert.Contains("ReferenceAcceleration = 4\n", parameters);
+				Assert.Contains("HoldingTime = ", parameters);
+				Assert.DoesNotMatch("Warning: .*Parameters.txt", log);
+				Assert.Contains("\n0.4,0,0.4,", folder.Read("out\\line - route\\mytrain\\MotorNoise\\PowerFreq.csv"));
 			}
 		}
 

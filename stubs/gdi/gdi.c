@@ -1,7 +1,7 @@
 /*
- * Stand-in for the four GDI calls of PanelUpgrader.GaugeBlt: CreateCompatibleDC, SelectObject and
- * DeleteDC of gdi32.dll, and TransparentBlt of msimg32.dll. Mono maps gdi32 to libgdiplus, which
- * has none of them, and there is no msimg32. Under libgdiplus the HDC of Graphics.GetHdc() is the
+ * Stand-in for the five GDI calls of PanelUpgrader.GaugeBlt: CreateCompatibleDC, SelectObject,
+ * DeleteDC and DeleteObject of gdi32.dll, and TransparentBlt of msimg32.dll. Mono maps gdi32 to
+ * libgdiplus, which has none of them, and there is no msimg32. Under libgdiplus the HDC of Graphics.GetHdc() is the
  * GpGraphics itself, marked busy until GdipReleaseDC, and Bitmap.GetHbitmap() gives a GDI+ bitmap,
  * so the colour-keyed copy is drawn with GDI+. The program's .config maps both DLLs here.
  */
@@ -14,6 +14,7 @@ GpStatus GdipGetDC(void *graphics, void **hdc);
 GpStatus GdipReleaseDC(void *graphics, void *hdc);
 GpStatus GdipCreateImageAttributes(void **attributes);
 GpStatus GdipDisposeImageAttributes(void *attributes);
+GpStatus GdipDisposeImage(void *image);
 GpStatus GdipSetImageAttributesColorKeys(void *attributes, int type, int enable, ARGB low, ARGB high);
 GpStatus GdipDrawImageRectRectI(void *graphics, void *image, int dstx, int dsty, int dstwidth, int dstheight,
 	int srcx, int srcy, int srcwidth, int srcheight, int srcUnit, void *attributes, void *callback, void *callbackData);
@@ -41,6 +42,12 @@ int DeleteDC(void *hdc)
 {
 	free(hdc);
 	return 1;
+}
+
+/* The bitmap of Bitmap.GetHbitmap() is a copy of its own. */
+int DeleteObject(void *object)
+{
+	return GdipDisposeImage(object) == 0;
 }
 
 /* Copies the source DC's bitmap onto the destination, leaving out the pixels of the colour

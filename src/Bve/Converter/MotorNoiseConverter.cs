@@ -90,7 +90,7 @@ namespace Evtarel.Bve.Converter
 			{
 				using (StreamReader sr = new StreamReader(fs))
 				{
-               string s = sr.ReadLine();
+               string s = sr.ReadLine() ?? string.Empty;
                if (s.Trim().ToUpper() == "version 1.0")
                {
                   throw new Exception("Invalid format.");

@@ -186,6 +186,8 @@ namespace Evtarel.Bve.Converter {
 		static extern IntPtr SelectObject(IntPtr hdc, IntPtr hObject);
 		[DllImport("gdi32.dll", CharSet = CharSet.Ansi, SetLastError = true, ExactSpelling = true)]
 		static extern bool DeleteDC(IntPtr hdc);
+		[DllImport("gdi32.dll", CharSet = CharSet.Ansi, SetLastError = true, ExactSpelling = true)]
+		static extern bool DeleteObject(IntPtr hObject);
 
 		/// <summary>
 		/// Image.DrawImage から作った。
@@ -213,13 +215,15 @@ namespace Evtarel.Bve.Converter {
 			tar.Dispose();
 
 			IntPtr _HDC = CreateCompatibleDC(hdc);
-			IntPtr _BITMAP = SelectObject(_HDC, dest.GetHbitmap());
+			IntPtr hBitmap = dest.GetHbitmap();
+			IntPtr _BITMAP = SelectObject(_HDC, hBitmap);
 			// 0x00FF0000 is a COLORREF in 0x00BBGGRR order, so it is the same pure blue (0, 0,
 			// 255) used to clear the scratch bitmap. Only blue pixels are dropped.
 			TransparentBlt(hdc, 0, 0, w, h, _HDC, 0, 0, w, h, 0x00FF0000);
 			// The previously selected bitmap is put back before the DC is deleted.
 			SelectObject(_HDC, _BITMAP);
 			DeleteDC(_HDC);
+			DeleteObject(hBitmap);
 
 			dest.Dispose();
 		}
@@ -970,7 +974,8 @@ namespace Evtarel.Bve.Converter {
 
 				if (speedometer.digi) {
 					// デジタルな速度計
-					sw.WriteLine("Layer = 5");
+					// The cover lamp, if there is one, goes above the gauge.
+					if (speedometer.cvImage != null) sw.WriteLine("Layer = 5");
 
 					sw.WriteLine();
 					sw.WriteLine("[DigitalGauge]");
@@ -988,7 +993,7 @@ namespace Evtarel.Bve.Converter {
 					sw.WriteLine("Step = 2");
 				} else {
 					// 針型速度計
-					sw.WriteLine("Layer = 10");
+					if (speedometer.cvImage != null) sw.WriteLine("Layer = 10");
 					// Needle bitmaps come from the Panel folder next to the executable and
 					// overwrite any existing copies.
 					File.Copy(Path.Combine(path, "speed.bmp"), Path.Combine(dirpath, "speed.bmp"), true);
@@ -1032,7 +1037,7 @@ namespace Evtarel.Bve.Converter {
 
 					if (pressGauge[i].digi) {
 						// デジタルな圧力計
-						sw.WriteLine("Layer = 5");
+						if (pressGauge[i].cvImage != null) sw.WriteLine("Layer = 5");
 
 						sw.WriteLine();
 						sw.WriteLine("[DigitalGauge]");
@@ -1050,7 +1055,7 @@ namespace Evtarel.Bve.Converter {
 						sw.WriteLine("Step = 10");
 					} else {
 						// 針型圧力計
-						sw.WriteLine("Layer = 10");
+						if (pressGauge[i].cvImage != null) sw.WriteLine("Layer = 10");
 						for (int k = 0; k < pressGauge[i].needle.Count; k++) {
 							// Needles whose subject was not recognised produce no section.
 							if (pressGauge[i].needle[k].subject.Length != 0) {

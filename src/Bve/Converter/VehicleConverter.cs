@@ -111,14 +111,14 @@ namespace Evtarel.Bve.Converter
                 // Only run when the source train has no Panel2.cfg; it reads the copied Panel.cfg
                 // from the output folder and needs the power notch count already read from
                 // train.dat.
-                var vPanel = new PanelUpgrader(form);
-                vPanel.Convert(
-                    outDirectory, 
-                    "Panel.cfg",
-                    "Panel2.cfg", 
-                    Spec.NotchesPower);
-                // Dispose is not reached if Convert throws.
-                vPanel.Dispose();
+                using (var vPanel = new PanelUpgrader(form))
+                {
+                    vPanel.Convert(
+                        outDirectory, 
+                        "Panel.cfg",
+                        "Panel2.cfg", 
+                        Spec.NotchesPower);
+                }
             }
 
             // Write basic parameters
@@ -389,8 +389,7 @@ namespace Evtarel.Bve.Converter
                             sw.WriteLine("ApplySpeed = " + (980.66504f * (float)Math.Sqrt(10 /
                                 (Spec.CompLower + Spec.CompUpper) / 2) * 5.5f /
                                 (Spec.CarsM + Spec.CarsT)).ToString(invc));
-                            // This value is formatted with the current culture rather than invc.
-                            sw.WriteLine("ReleaseSpeed = " + (100 * (float)Math.Sqrt(gravity * 2.5f) * 2));
+                            sw.WriteLine("ReleaseSpeed = " + (100 * (float)Math.Sqrt(gravity * 2.5f) * 2).ToString(invc));
 
                             break;
                     }
@@ -561,9 +560,8 @@ namespace Evtarel.Bve.Converter
 
                 lin = strRead.ReadLine();
 
-                // The loop ends only at a line that is exactly "#"; a file without it reaches end
-                // of input and the null line throws.
-                while (lin != "#")
+                // The loop ends at a line that is exactly "#", or at the end of the file.
+                while (lin != null && lin != "#")
                 {
                     switch (lin.ToUpper())
                     {
@@ -576,20 +574,19 @@ namespace Evtarel.Bve.Converter
                                 // are handed back to the main loop and reported as invalid syntax.
                                 while (a <= 8)
                                 {
-                                    if (lin.Substring(0, 1) == "#")
+                                    if (lin == null || lin.StartsWith("#"))
                                     {
                                         break;
                                     }
 
                                     PerformanceCurve cir = new PerformanceCurve();
 
-                                    // float.Parse uses the current culture, unlike the invariant
-                                    // output; an empty line throws in Substring above.
-                                    cir.A0 = float.Parse(lin);
-                                    cir.A1 = float.Parse(strRead.ReadLine());
-                                    cir.V1 = float.Parse(strRead.ReadLine());
-                                    cir.V2 = float.Parse(strRead.ReadLine());
-                                    cir.Ex = float.Parse(strRead.ReadLine());
+                                    // Values are read in the invariant culture, as they are written.
+                                    cir.A0 = float.Parse(lin, invc);
+                                    cir.A1 = float.Parse(strRead.ReadLine(), invc);
+                                    cir.V1 = float.Parse(strRead.ReadLine(), invc);
+                                    cir.V2 = float.Parse(strRead.ReadLine(), invc);
+                                    cir.Ex = float.Parse(strRead.ReadLine(), invc);
 
                                     // Convert Ex value of old versions
                                     if (lFileVer < 2000000)
@@ -603,6 +600,8 @@ namespace Evtarel.Bve.Converter
 
                                     a++;
                                     lin = strRead.ReadLine();
+                                    // A trailing comma leaves a blank line, which holds no value.
+                                    while (lin == string.Empty) lin = strRead.ReadLine();
                                 }
 
                                 break;
@@ -610,13 +609,13 @@ namespace Evtarel.Bve.Converter
 
                         case "#DECELERATION":
                         case "#PERFORMANCE":
-                            Spec.Deceleration = float.Parse(strRead.ReadLine());
+                            Spec.Deceleration = float.Parse(strRead.ReadLine(), invc);
 
                             // Adhesion only exists from version 2.0; older files get a value
                             // derived after the loop.
                             if (lFileVer >= 2000000)
                             {
-                                Spec.Adhesion = float.Parse(strRead.ReadLine());
+                                Spec.Adhesion = float.Parse(strRead.ReadLine(), invc);
                             }
 
                             lin = strRead.ReadLine();
@@ -624,24 +623,24 @@ namespace Evtarel.Bve.Converter
                             break;
 
                         case "#DELAY":
-                            Spec.DelayPowerOn = float.Parse(strRead.ReadLine());
-                            Spec.DelayPowerOff = float.Parse(strRead.ReadLine());
-                            Spec.DelayBrakeSvc = float.Parse(strRead.ReadLine());
-                            Spec.DelayBrakeEmg = float.Parse(strRead.ReadLine());
-                            Spec.DelayBrakeOn = float.Parse(strRead.ReadLine());
-                            Spec.DelayBrakeOff = float.Parse(strRead.ReadLine());
+                            Spec.DelayPowerOn = float.Parse(strRead.ReadLine(), invc);
+                            Spec.DelayPowerOff = float.Parse(strRead.ReadLine(), invc);
+                            Spec.DelayBrakeSvc = float.Parse(strRead.ReadLine(), invc);
+                            Spec.DelayBrakeEmg = float.Parse(strRead.ReadLine(), invc);
+                            Spec.DelayBrakeOn = float.Parse(strRead.ReadLine(), invc);
+                            Spec.DelayBrakeOff = float.Parse(strRead.ReadLine(), invc);
 
                             lin = strRead.ReadLine();
 
                             break;
 
                         case "#MOVE":
-                            Spec.PowerCurrentUp = float.Parse(strRead.ReadLine());
-                            Spec.PowerCurrentDown = float.Parse(strRead.ReadLine());
-                            Spec.BrakeCurrentUp = float.Parse(strRead.ReadLine());
-                            Spec.BrakeCurrentDown = float.Parse(strRead.ReadLine());
-                            Spec.ApplySpeed = float.Parse(strRead.ReadLine());
-                            Spec.ReleaseSpeed = float.Parse(strRead.ReadLine());
+                            Spec.PowerCurrentUp = float.Parse(strRead.ReadLine(), invc);
+                            Spec.PowerCurrentDown = float.Parse(strRead.ReadLine(), invc);
+                            Spec.BrakeCurrentUp = float.Parse(strRead.ReadLine(), invc);
+                            Spec.BrakeCurrentDown = float.Parse(strRead.ReadLine(), invc);
+                            Spec.ApplySpeed = float.Parse(strRead.ReadLine(), invc);
+                            Spec.ReleaseSpeed = float.Parse(strRead.ReadLine(), invc);
 
                             lin = strRead.ReadLine();
 
@@ -650,17 +649,17 @@ namespace Evtarel.Bve.Converter
                         case "#BRAKE":
                             Spec.BrakeTransmission = int.Parse(strRead.ReadLine());
                             Spec.ElectroPneumatic = int.Parse(strRead.ReadLine());
-                            Spec.RegenerationLimit = float.Parse(strRead.ReadLine());
+                            Spec.RegenerationLimit = float.Parse(strRead.ReadLine(), invc);
 
                             lin = strRead.ReadLine();
 
                             break;
 
                         case "#PRESSURE":
-                            Spec.PresSvc = float.Parse(strRead.ReadLine());
-                            Spec.PresEmg = float.Parse(strRead.ReadLine());
-                            Spec.CompLower = float.Parse(strRead.ReadLine());
-                            Spec.CompUpper = float.Parse(strRead.ReadLine());
+                            Spec.PresSvc = float.Parse(strRead.ReadLine(), invc);
+                            Spec.PresEmg = float.Parse(strRead.ReadLine(), invc);
+                            Spec.CompLower = float.Parse(strRead.ReadLine(), invc);
+                            Spec.CompUpper = float.Parse(strRead.ReadLine(), invc);
 
                             lin = strRead.ReadLine();
 
@@ -678,24 +677,24 @@ namespace Evtarel.Bve.Converter
 
                         case "#COCKPIT":
                         case "#CAB":
-                            Spec.CameraX = float.Parse(strRead.ReadLine());
-                            Spec.CameraY = float.Parse(strRead.ReadLine());
-                            Spec.CameraZ = float.Parse(strRead.ReadLine());
+                            Spec.CameraX = float.Parse(strRead.ReadLine(), invc);
+                            Spec.CameraY = float.Parse(strRead.ReadLine(), invc);
+                            Spec.CameraZ = float.Parse(strRead.ReadLine(), invc);
 
                             lin = strRead.ReadLine();
 
                             break;
 
                         case "#CAR":
-                            Spec.WeightM = float.Parse(strRead.ReadLine());
-                            Spec.CarsM = float.Parse(strRead.ReadLine());
-                            Spec.WeightT = float.Parse(strRead.ReadLine());
-                            Spec.CarsT = float.Parse(strRead.ReadLine());
+                            Spec.WeightM = float.Parse(strRead.ReadLine(), invc);
+                            Spec.CarsM = float.Parse(strRead.ReadLine(), invc);
+                            Spec.WeightT = float.Parse(strRead.ReadLine(), invc);
+                            Spec.CarsT = float.Parse(strRead.ReadLine(), invc);
 
                             if (this.lFileVer >= 1220000)
                             {
                                 // CarLength exists from version 1.22, Head from 2.0.
-                                Spec.CarLength = float.Parse(strRead.ReadLine());
+                                Spec.CarLength = float.Parse(strRead.ReadLine(), invc);
                             }
 
                             if (this.lFileVer >= 2000000)
@@ -708,7 +707,7 @@ namespace Evtarel.Bve.Converter
                             break;
 
                         case "#DEVICE":
-                            Spec.Atsp = !(float.Parse(strRead.ReadLine()) == 0);
+                            Spec.Atsp = !(float.Parse(strRead.ReadLine(), invc) == 0);
 
                             int atc;
                             atc = int.Parse(strRead.ReadLine());
@@ -717,14 +716,14 @@ namespace Evtarel.Bve.Converter
                             Spec.Atc = !(atc == 0);
                             Spec.AutoSc = (atc == 1);
 
-                            Spec.Eb = !(float.Parse(strRead.ReadLine()) == 0);
-                            Spec.ConstDevice = !(float.Parse(strRead.ReadLine()) == 0);
-                            Spec.HoldBrake = !(float.Parse(strRead.ReadLine()) == 0);
+                            Spec.Eb = !(float.Parse(strRead.ReadLine(), invc) == 0);
+                            Spec.ConstDevice = !(float.Parse(strRead.ReadLine(), invc) == 0);
+                            Spec.HoldBrake = !(float.Parse(strRead.ReadLine(), invc) == 0);
 
                             if (this.lFileVer >= 2000000)
                             {
                                 Spec.ReAdhesion = int.Parse(strRead.ReadLine());
-                                Spec.AdaptLoad = float.Parse(strRead.ReadLine());
+                                Spec.AdaptLoad = float.Parse(strRead.ReadLine(), invc);
                                 Spec.PassageAlarm = int.Parse(strRead.ReadLine());
                             }
 
@@ -765,7 +764,7 @@ namespace Evtarel.Bve.Converter
                                 // volume.
                                 while (i < 800)
                                 {
-                                    if (lin.Substring(0, 1) == "#")
+                                    if (lin == null || lin.StartsWith("#"))
                                     {
                                         break;
                                     }
@@ -778,6 +777,7 @@ namespace Evtarel.Bve.Converter
                                     i++;
 
                                     lin = strRead.ReadLine();
+                                    while (lin == string.Empty) lin = strRead.ReadLine();
                                 }
 
                                 break;

@@ -127,7 +127,7 @@ namespace Evtarel.Bvets.Converter
 			{
 				using (StreamReader sr = new StreamReader(fs))
 				{
-					string buffer = sr.ReadLine();
+					string buffer = sr.ReadLine() ?? string.Empty;
 
 					// フォーマットチェック
 					if (buffer.Trim().ToUpper() == "version 1.0")

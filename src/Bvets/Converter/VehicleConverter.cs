@@ -59,9 +59,10 @@ namespace Evtarel.Bvets.Converter
 
 			if (System.IO.File.Exists(Parser.CombinePath(refDirectory, "Panel2.cfg")) == false)
 			{
-				PanelUpgrader panUp = new PanelUpgrader(form);
-				panUp.Convert(outDirectory, "Panel.cfg", "Panel2.cfg", Spec.NotchesPower);
-				panUp.Dispose();
+				using (PanelUpgrader panUp = new PanelUpgrader(form))
+				{
+					panUp.Convert(outDirectory, "Panel.cfg", "Panel2.cfg", Spec.NotchesPower);
+				}
 			}
 
 			writeParameters(Spec, Parser.CombinePath(outDirectory, "Parameters.txt"));
@@ -265,10 +266,10 @@ namespace Evtarel.Bvets.Converter
 					sw.WriteLine("BrakePriority = true");
 
 					sw.WriteLine("[PowerReAdhesion]");
-					// Uses the curve of the top power notch, so PerformanceCurves must hold at
-					// least NotchesPower entries; with NotchesPower 8 and only five curves read,
-					// this throws and the catch skips the rest of the file.
-					sw.WriteLine("ReferenceAcceleration = " + (Math.Max(Spec.PerformanceCurves[Spec.NotchesPower - 1].A0,Spec.PerformanceCurves[Spec.NotchesPower - 1].A1) + 1.0f).ToString(invc));
+					// Uses the curve of the top power notch, or the last curve read when there are
+					// fewer curves than power notches.
+					int topCurve = Math.Min(Spec.NotchesPower, Spec.PerformanceCurves.Count) - 1;
+					sw.WriteLine("ReferenceAcceleration = " + (Math.Max(Spec.PerformanceCurves[topCurve].A0,Spec.PerformanceCurves[topCurve].A1) + 1.0f).ToString(invc));
 					sw.WriteLine("ReferenceDeceleration = " + (Spec.Deceleration + 1).ToString(invc));
 					switch (Spec.ReAdhesion)
 					{
@@ -523,8 +524,8 @@ namespace Evtarel.Bvets.Converter
 							int PowerMax = 0;
 							line = sr.ReadLine();
 							// At most nine power curves are read, for PowerMax 0 to 8; each curve
-							// takes five lines, and line.Substring(0, 1) throws on an empty line.
-							while (PowerMax <= 8 && line != null && (line.Substring(0, 1) != "#"))
+							// takes five lines.
+							while (PowerMax <= 8 && line != null && !line.StartsWith("#"))
 							{
 								PerformanceCurve Acc;
 
@@ -544,6 +545,8 @@ namespace Evtarel.Bvets.Converter
 								Spec.PerformanceCurves.Add(Acc);
 								PowerMax++;
 								line = sr.ReadLine();
+								// A trailing comma leaves a blank line, which holds no value.
+								while (line == string.Empty) line = sr.ReadLine();
 							}
 							break;
 						case "#DECELERATION":
@@ -675,7 +678,7 @@ namespace Evtarel.Bvets.Converter
 								// Each motor noise entry takes three lines (wave, frequency,
 								// volume), with up to 800 speed steps per sound type; the loop
 								// stops at the next section header or at the end of the file.
-								for (int SoundM = 0; SoundM < 800 && line != null && (line.Substring(0, 1) != "#"); SoundM++)
+								for (int SoundM = 0; SoundM < 800 && line != null && !line.StartsWith("#"); SoundM++)
 								{
 									Spec.Wav[soundType][SoundM] = (int)Conversion.Val(line);
 									line = sr.ReadLine();
@@ -683,6 +686,7 @@ namespace Evtarel.Bvets.Converter
 									line = sr.ReadLine();
 									Spec.Vol[soundType][SoundM] = (int)Conversion.Val(line);
 									line = sr.ReadLine();
+									while (line == string.Empty) line = sr.ReadLine();
 
 								}
 							}

@@ -155,6 +155,10 @@ namespace Evtarel.Bvets.Converter
             {
                 form.AddWarning(ex.Message, path);
             }
+            finally
+            {
+                if (sw != null) sw.Close();
+            }
         }
 
         private bool writeLine(string propertyName, string filename)
