@@ -38,56 +38,52 @@ namespace EvnoLia
       if (xf_ary_mesh.Length > 0)
       {
         mesh = write_template(ref xsfm, xf_ary_mesh[0]);
-      }
 
-      // Indexes the first mesh even when the check above found none, so a file without a top-level
-      // Mesh throws here instead of being skipped.
-      XFileData[] xf_ary_mesh_texcoord = find_template(xf_ary_mesh[0], XFileGuid.MeshTextureCoords);
-      if (xf_ary_mesh_texcoord.Length > 0)
-      {
-        // Only the first texture coordinate, normal and vertex colour block of the mesh is copied;
-        // later ones are dropped.
-        write_template(ref mesh, xf_ary_mesh_texcoord[0]);
-      }
-      XFileData[] xf_ary_mesh_normal = find_template(xf_ary_mesh[0], XFileGuid.MeshNormals);
-      if (xf_ary_mesh_normal.Length > 0)
-      {
-        write_template(ref mesh, xf_ary_mesh_normal[0]);
-      }
-      XFileData[] xf_ary_mesh_vert_col = find_template(xf_ary_mesh[0], XFileGuid.MeshVertexColors);
-      if (xf_ary_mesh_vert_col.Length > 0)
-      {
-        write_template(ref mesh, xf_ary_mesh_vert_col[0]);
-      }
-      XFileData[] xf_ary_mesh_mate_list = find_template(xf_ary_mesh[0], XFileGuid.MeshMaterialList);
-      XFileSaveData mesh_material_list = null;
-      if (xf_ary_mesh_mate_list.Length > 0)
-      {
-        mesh_material_list = write_template(ref mesh, xf_ary_mesh_mate_list[0]);
-
-        XFileData[] xf_ary_material = find_template(xf_ary_mesh_mate_list[0], XFileGuid.Material);
-        foreach (XFileData material in xf_ary_material)
+        XFileData[] xf_ary_mesh_texcoord = find_template(xf_ary_mesh[0], XFileGuid.MeshTextureCoords);
+        if (xf_ary_mesh_texcoord.Length > 0)
         {
-          XFileSaveData material_save = write_template(ref mesh_material_list, material);
+          // Only the first texture coordinate, normal and vertex colour block of the mesh is copied;
+          // later ones are dropped.
+          write_template(ref mesh, xf_ary_mesh_texcoord[0]);
+        }
+        XFileData[] xf_ary_mesh_normal = find_template(xf_ary_mesh[0], XFileGuid.MeshNormals);
+        if (xf_ary_mesh_normal.Length > 0)
+        {
+          write_template(ref mesh, xf_ary_mesh_normal[0]);
+        }
+        XFileData[] xf_ary_mesh_vert_col = find_template(xf_ary_mesh[0], XFileGuid.MeshVertexColors);
+        if (xf_ary_mesh_vert_col.Length > 0)
+        {
+          write_template(ref mesh, xf_ary_mesh_vert_col[0]);
+        }
+        XFileData[] xf_ary_mesh_mate_list = find_template(xf_ary_mesh[0], XFileGuid.MeshMaterialList);
+        XFileSaveData mesh_material_list = null;
+        if (xf_ary_mesh_mate_list.Length > 0)
+        {
+          mesh_material_list = write_template(ref mesh, xf_ary_mesh_mate_list[0]);
 
-          XFileData[] xf_ary_texture = find_template(material, XFileGuid.TextureFilename);
-          if (xf_ary_texture.Length > 0)
+          XFileData[] xf_ary_material = find_template(xf_ary_mesh_mate_list[0], XFileGuid.Material);
+          foreach (XFileData material in xf_ary_material)
           {
-            GraphicsStream gs_texture = xf_ary_texture[0].Lock();
-            string tt = gs_texture.Read(false);
-            //最後に存在する\0を削除する
-            tt = tt.Remove(tt.Length - 1);
-            string mixtr = Parser.CombinePath(Path.GetDirectoryName(source_full_path_and_name), tt);
+            XFileSaveData material_save = write_template(ref mesh_material_list, material);
 
-            // Black is made transparent in every texture converted here.
-            string d = convert_texture_file(mixtr, destination_directory, Color.Black);
+            XFileData[] xf_ary_texture = find_template(material, XFileGuid.TextureFilename);
+            if (xf_ary_texture.Length > 0)
+            {
+              GraphicsStream gs_texture = xf_ary_texture[0].Lock();
+              string tt = gs_texture.Read(false);
+              xf_ary_texture[0].Unlock();
+              //最後に存在する\0を削除する
+              tt = tt.Remove(tt.Length - 1);
+              string mixtr = Parser.CombinePath(Path.GetDirectoryName(source_full_path_and_name), tt);
 
-            // The PNG name is written over the start of the locked data with a new terminator
-            // before the template is copied into the output.
-            gs_texture.Seek(0, SeekOrigin.Begin);
-            gs_texture.Write(System.Text.Encoding.ASCII.GetBytes(d + '\0'));
-            xf_ary_texture[0].Unlock();
-            write_template(ref material_save, xf_ary_texture[0]);
+              // Black is made transparent in every texture converted here.
+              string d = convert_texture_file(mixtr, destination_directory, Color.Black);
+
+              // The PNG name, whatever its length, is written with a terminator as the material's
+              // new texture file name.
+              material_save.AddDataObject(XFileGuid.TextureFilename, string.Empty, Guid.Empty, System.Text.Encoding.ASCII.GetBytes(d + '\0'));
+            }
           }
         }
       }

@@ -23,7 +23,7 @@ namespace Evtarel.Bvets.Converter
                 manager.RegisterDefaultTemplates();
 
                 string folder = Path.GetDirectoryName( FilePath );
-                if ( false == Directory.Exists( folder ) )
+                if ( folder.Length != 0 && false == Directory.Exists( folder ) )
                     Directory.CreateDirectory( folder );
 
                 using ( XFileSaveObject save = manager.CreateSaveObject( FilePath, XFileFormat.Text ) )
