@@ -1,9 +1,7 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace Evtarel.Bvets.Converter.Tests
@@ -57,22 +55,10 @@ namespace Evtarel.Bvets.Converter.Tests
 			"\"Track.Limit(-5;1;0) \"",
 		};
 
-		/// <summary>
-		/// Converts the route on a system whose decimal separator is a comma.
-		/// </summary>
 		static string convert(TestFolder folder, bool sort, out string log)
 		{
 			string routePath = folder.Write("railway\\route\\line\\route.txt", route);
-			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-			try
-			{
-				log = Window.Convert(routePath, folder.PathOf("out"), sort);
-			}
-			finally
-			{
-				Thread.CurrentThread.CurrentCulture = culture;
-			}
+			log = Window.Convert(routePath, folder.PathOf("out"), sort);
 			return folder.Read("out\\line - route\\Map.txt");
 		}
 

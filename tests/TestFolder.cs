@@ -1,8 +1,10 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -105,19 +107,29 @@ namespace Evtarel.Bvets.Converter.Tests
 	{
 		/// <summary>
 		/// Opens the main window, fills in the route file and the output folder, sets Sort,
-		/// presses Convert and returns the log.
+		/// presses Convert and returns the log. It runs on a system whose decimal separator is a
+		/// comma.
 		/// </summary>
 		public static string Convert(string routePath, string outputDirectory, bool sort)
 		{
-			using (MainForm form = new MainForm())
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
 			{
-				form.Show();
-				Control<TextBox>(form, "routeTextBox").Text = routePath;
-				Control<TextBox>(form, "outputTextBox").Text = outputDirectory;
-				Control<CheckBox>(form, "sortCheckBox").Checked = sort;
-				Control<Button>(form, "convertButton").PerformClick();
-				Assert.True(Control<Button>(form, "convertButton").Enabled);
-				return Control<TextBox>(form, "logTextBox").Text;
+				using (MainForm form = new MainForm())
+				{
+					form.Show();
+					Control<TextBox>(form, "routeTextBox").Text = routePath;
+					Control<TextBox>(form, "outputTextBox").Text = outputDirectory;
+					Control<CheckBox>(form, "sortCheckBox").Checked = sort;
+					Control<Button>(form, "convertButton").PerformClick();
+					Assert.True(Control<Button>(form, "convertButton").Enabled);
+					return Control<TextBox>(form, "logTextBox").Text;
+				}
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
 			}
 		}
 

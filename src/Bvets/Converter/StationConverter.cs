@@ -77,10 +77,10 @@ namespace Evtarel.Bvets.Converter
 					  getHhmmss(i == 0 ? list[i].ArrivalTime : list[i].JumpTime),
 					  list[i].RedSignal ? 1 : 0,
 					  i == 0 ? 0 : list[i].RideoffTime / 1000, //bveは秒単位の整数のみ。
-					  list[i].PassengersRate,
+					  list[i].PassengersRate.ToString(System.Globalization.CultureInfo.InvariantCulture),
 					  list[i].ArrivalAnnounce,
 					  list[i].DepertureAnnounce,
-					  list[i].DoorReopen,
+					  list[i].DoorReopen.ToString(System.Globalization.CultureInfo.InvariantCulture),
 					  list[i].DoorStuckTime
 					  );
 				}
