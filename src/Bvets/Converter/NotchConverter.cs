@@ -107,8 +107,8 @@ namespace Evtarel.Bvets.Converter
 				oldAM = new float[spec.NotchesPower][];
 				for (int i = 0; i < spec.NotchesPower; i++)
 				{
-					oldForce[i] = new float[160 / dv + 1];
-					oldAM[i] = new float[160 / dv + 1];
+					oldForce[i] = new float[vMax / dv + 1];
+					oldAM[i] = new float[vMax / dv + 1];
 				}
 				for (int iV = 0; iV < oldForce[0].Length; iV++)
 				{
@@ -196,8 +196,8 @@ namespace Evtarel.Bvets.Converter
 				// Braking is written as a single notch.
 				oldForce = new float[1][];
 				oldAM = new float[1][];
-				oldForce[0] = new float[160 / dv + 1];
-				oldAM[0] = new float[160 / dv + 1];
+				oldForce[0] = new float[vMax / dv + 1];
+				oldAM[0] = new float[vMax / dv + 1];
 				for (int iV = 0; iV < oldForce[0].Length; iV++)
 				{
 					float v = dv * iV;
@@ -412,7 +412,7 @@ namespace Evtarel.Bvets.Converter
 						}
 						else
 						{
-							s += "," + iN.ToString(); ;
+							s += "," + iN.ToString();
 						}
 					}
 					sw.WriteLine("RequiredNotch_Down" + s);
