@@ -4,10 +4,10 @@ namespace Evtarel.Bvets.Converter
 {
     public class BracketFinder
     {
-        public static int findBracket(string string1, int start)
+        public static int findBracket(string text, int start)
         {
             int stop = 0;
-            return findBracket(string1, start, ref stop);
+            return findBracket(text, start, ref stop);
         }
 
         /// <summary>
@@ -15,16 +15,16 @@ namespace Evtarel.Bvets.Converter
         /// none does. A ')' that appears before any '(' sends depth negative, so the search never
         /// stops at zero again.
         /// </summary>
-        public static int findBracket(string string1, int start, ref int indexOfFirst)
+        public static int findBracket(string text, int start, ref int indexOfFirst)
         {
             int ret = start;
             int depth = 0;
             char[] c = new char[] { ')', '(' };
             while (true)
             {
-                ret = string1.IndexOfAny(c, ret);
+                ret = text.IndexOfAny(c, ret);
                 if (ret == -1) return ret;
-                switch (string1.Substring(ret, 1))
+                switch (text.Substring(ret, 1))
                 {
                     case ")":
                         depth--;

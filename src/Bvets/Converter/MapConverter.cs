@@ -278,11 +278,11 @@ namespace Evtarel.Bvets.Converter
 			{
 				try
 				{
-					Single in_str = (Single)Conversion.Val(str);
+					Single value = (Single)Conversion.Val(str);
 					// Out-of-range values become the default instead of being clamped. Val reads a
 					// numeric prefix and gives 0 for non-numeric text.
-					if (in_str > max || in_str < min) in_str = dflt;
-					return in_str;
+					if (value > max || value < min) value = dflt;
+					return value;
 				}
 				catch (Exception)
 				{
@@ -302,8 +302,8 @@ namespace Evtarel.Bvets.Converter
 			{
 				try
 				{
-					Single in_str = (Single)Conversion.Val(str);
-					return in_str;
+					Single value = (Single)Conversion.Val(str);
+					return value;
 				}
 				catch (Exception)
 				{
@@ -323,9 +323,9 @@ namespace Evtarel.Bvets.Converter
 			{
 				try
 				{
-					Int32 in_str = (Int32)Conversion.Val(str);
-					if (in_str > max || in_str < min) in_str = dflt;
-					return in_str;
+					Int32 value = (Int32)Conversion.Val(str);
+					if (value > max || value < min) value = dflt;
+					return value;
 				}
 				catch (Exception)
 				{
@@ -345,8 +345,8 @@ namespace Evtarel.Bvets.Converter
 			{
 				try
 				{
-					Int32 in_str = (Int32)Conversion.Val(str);
-					return (Int32)in_str;
+					Int32 value = (Int32)Conversion.Val(str);
+					return value;
 				}
 				catch (Exception)
 				{
@@ -482,7 +482,7 @@ namespace Evtarel.Bvets.Converter
 		#region read with methods
         private void readWithTrain(Statement methods)
 		{
-			Single in_str;
+			Single value;
 			String path;
 			switch (methods[1].MethodName.ToLower())
 			{
@@ -500,8 +500,8 @@ namespace Evtarel.Bvets.Converter
 					flangeIndexes[param(methods[1].Params[0], 0, 0, flangeIndexes.Length - 1)] = param(methods[2].Params[0], 0);
 					break;
 				case "gauge":
-					in_str = param(methods[1].Params[0], 1067.0f) / 1000.0f;
-					writter.AddStatment("Curve.SetGauge({0});", in_str.ToString(invc));
+					value = param(methods[1].Params[0], 1067.0f) / 1000.0f;
+					writter.AddStatment("Curve.SetGauge({0});", value.ToString(invc));
 					break;
 				case "timetable":
 				case "interval":
@@ -512,7 +512,7 @@ namespace Evtarel.Bvets.Converter
         private void readWithRoute(Statement methods)
 		{
 			Int32 in_int;
-			Single in_str;
+			Single value;
 			Single in_x;
 			switch (methods[1].MethodName.ToLower())
 			{
@@ -528,17 +528,17 @@ namespace Evtarel.Bvets.Converter
 				case "developerid":
 					break;
 				case "gauge":
-					in_str = param(methods[1].Params[0], 1067.0f) / 1000.0f;
-					writter.AddStatment("Curve.SetGauge({0});", in_str.ToString(invc));
+					value = param(methods[1].Params[0], 1067.0f) / 1000.0f;
+					writter.AddStatment("Curve.SetGauge({0});", value.ToString(invc));
 					break;
 				case "signal":
 					in_int = param(methods[1].Params[0], 0, 0, signalSpeeds.Length - 1);
 					signalSpeeds[in_int] = param(methods[2].Params[0], 0.0f);
 					break;
 				case "lightdirection":
-					in_str = param(methods[1].Params[0], 0.0f, -90.0f, 90.0f);
+					value = param(methods[1].Params[0], 0.0f, -90.0f, 90.0f);
 					in_x = param(methods[1].Params[1], 0.0f, -360.0f, 360.0f);
-					writter.AddHeader("Light.Direction({0}, {1});", in_str.ToString(invc), in_x.ToString(invc)); break;
+					writter.AddHeader("Light.Direction({0}, {1});", value.ToString(invc), in_x.ToString(invc)); break;
 				case "directionallight":
 					{
 						Single r = ffhTo1(methods[1].Params[0], 0.0f);
@@ -853,14 +853,14 @@ namespace Evtarel.Bvets.Converter
 		{
 			// Commands at or beyond 1,000,000 are ignored.
 			if (currentDistance >= (int)1e6) return;
-			Single in_str;
+			Single value;
 			Int32 in_index;
 			FogNode fog;
 			switch (methods[1].MethodName.ToLower())
 			{
 				case "curve":
-					in_str = param(methods[1].Params[0], 0.0f);
-					writter.AddStatment("Legacy.Curve({0}, {1});", in_str.ToString(invc), (Math.Sign(in_str) * Math.Abs(param(methods[1].Params[1], 0.0f) / 1000.0f)).ToString(invc));
+					value = param(methods[1].Params[0], 0.0f);
+					writter.AddStatment("Legacy.Curve({0}, {1});", value.ToString(invc), (Math.Sign(value) * Math.Abs(param(methods[1].Params[1], 0.0f) / 1000.0f)).ToString(invc));
 					break;
 				case "turn":
 					writter.AddStatment("Legacy.Turn({0});", param(methods[1].Params[0], 0.0f, -1.0f, 1.0f).ToString(invc));
@@ -875,15 +875,15 @@ namespace Evtarel.Bvets.Converter
 					{
 						// The step is in units of 4 dB of amplitude: 10^(n*4/20). Example: step 2
 						// gives about 2.51. The header uses step 1 (1.584893).
-						in_str = (Single)Math.Pow(10, param(methods[1].Params[0], 0.0f) * 4.0 / 20.0);
-						writter.AddStatment("Irregularity.Change({0}, {1}, {2}, 50, 50, 50);", (0.0008f * in_str).ToString(invc), (0.0005f * in_str).ToString(invc), (0.000315f * in_str).ToString(invc));
+						value = (Single)Math.Pow(10, param(methods[1].Params[0], 0.0f) * 4.0 / 20.0);
+						writter.AddStatment("Irregularity.Change({0}, {1}, {2}, 50, 50, 50);", (0.0008f * value).ToString(invc), (0.0005f * value).ToString(invc), (0.000315f * value).ToString(invc));
 					}
 					break;
 				case "adhesion":
 					// Adhesion 100 maps to 0.26. Example: 135 gives 0.351. The minimum of 0.1
 					// keeps the divisor in the second value from reaching zero.
-					in_str = param(methods[1].Params[0], 100, 0.1f, Single.MaxValue) / 100.0f * 0.26f;
-					writter.AddStatment("Adhesion.Change({0}, 0, {1});", in_str.ToString(invc), (1.0f / (300.0f * in_str)).ToString(invc));
+					value = param(methods[1].Params[0], 100, 0.1f, Single.MaxValue) / 100.0f * 0.26f;
+					writter.AddStatment("Adhesion.Change({0}, 0, {1});", value.ToString(invc), (1.0f / (300.0f * value)).ToString(invc));
 					break;
 				case "fog":
 					// Fog works on a copy so unspecified fields keep the previous fog values.
@@ -1068,12 +1068,12 @@ namespace Evtarel.Bvets.Converter
 					{
 						String as_chime = addSoundToList(soundList, methods[1].Params[7]);
 						String as_melody = addSoundToList(soundList, methods[1].Params[10]);
-						Single dr_in = (Single)param(methods[1].Params[9], 0.0f, 0.0f, 250.0f) / 100.0f;
+						Single passengerRate = param(methods[1].Params[9], 0.0f, 0.0f, 250.0f) / 100.0f;
 						Int32 in_arrive = getTime(methods[1].Params[1]);
-						staList.Add(new StationParams(methods[1].Params[0], in_arrive, getTime(methods[1].Params[2]), param(methods[1].Params[3], 0) != 0, param(methods[1].Params[5], 0) != 0, param(methods[1].Params[4], 1, -1, 1), as_chime, oldPassengerRate, 1000 * param(methods[1].Params[8], 30), dr_in, as_melody));
+						staList.Add(new StationParams(methods[1].Params[0], in_arrive, getTime(methods[1].Params[2]), param(methods[1].Params[3], 0) != 0, param(methods[1].Params[5], 0) != 0, param(methods[1].Params[4], 1, -1, 1), as_chime, oldPassengerRate, 1000 * param(methods[1].Params[8], 30), passengerRate, as_melody));
 						// The rate read here is stored for the next station. Stations whose
 						// arrival is Int32.MinValue leave it unchanged.
-						if (in_arrive != Int32.MinValue) oldPassengerRate = dr_in;
+						if (in_arrive != Int32.MinValue) oldPassengerRate = passengerRate;
 						break;
 					}
 				case "station":
@@ -1097,9 +1097,9 @@ namespace Evtarel.Bvets.Converter
 							// The approach alarm beacon sits up to 600 m before the stop, but
 							// never before the end of the previous stop area. The parameter
 							// carries the real distance to the stop.
-							writter.CurrentDistance = (Int32)Math.Max(currentDistance - 600, this.lastStopDist);
+							writter.CurrentDistance = Math.Max(currentDistance - 600, this.lastStopDist);
 							writter.AddStatment("Beacon.Put(8, 0, {0});", (currentDistance - writter.CurrentDistance).ToString(invc));
-							writter.CurrentDistance = (Int32)currentDistance;
+							writter.CurrentDistance = currentDistance;
 						}
 
 						Single stop_dist = param(methods[1].Params[2], 5.0f);
@@ -1549,11 +1549,11 @@ namespace Evtarel.Bvets.Converter
 
 		private Single ffhTo1(String s, Single dflt)
 		{
-			Single str = param(s, dflt, 0.0f, 255.0f);
+			Single value = param(s, dflt, 0.0f, 255.0f);
 			// 0-255 is scaled by /256, so 255 is clamped to exactly 1.0 instead of 0.996.
 			// Out-of-range values fall back to the default before scaling.
-			if (str >= 255.0f) return 1.0f;
-			return str / 256.0f;
+			if (value >= 255.0f) return 1.0f;
+			return value / 256.0f;
 		}
 
 		private Int32 getTime(String s)

@@ -28,28 +28,28 @@ namespace Evtarel.Bvets.Converter
 
                 using ( XFileSaveObject save = manager.CreateSaveObject( FilePath, XFileFormat.Text ) )
                 {
-                    XFileSaveData ex;
+                    XFileSaveData meshData;
 
-                    MemoryStream ms1 = new MemoryStream();
-                    BinaryWriter bw1 = new BinaryWriter( ms1 );
-                    bw1.Write( Vertexes.Count );
+                    MemoryStream msMesh = new MemoryStream();
+                    BinaryWriter bwMesh = new BinaryWriter( msMesh );
+                    bwMesh.Write( Vertexes.Count );
                     foreach ( CustomVertex.PositionTextured vertex in Vertexes )
                     {
-                        bw1.Write( vertex.Position.X );
-                        bw1.Write( vertex.Position.Y );
-                        bw1.Write( vertex.Position.Z );
+                        bwMesh.Write( vertex.Position.X );
+                        bwMesh.Write( vertex.Position.Y );
+                        bwMesh.Write( vertex.Position.Z );
                     }
-                    bw1.Write( Faces.Count );
+                    bwMesh.Write( Faces.Count );
                     foreach ( FaceData face in Faces )
                     {
-                        bw1.Write( face.VertexIndexes.Length );
+                        bwMesh.Write( face.VertexIndexes.Length );
                         foreach ( int vindex in face.VertexIndexes )
-                            bw1.Write( vindex );
+                            bwMesh.Write( vindex );
                     }
 
                     // Serialised as vertex count, then X, Y, Z floats per vertex, then face count,
                     // then each face's index count and its vertex indexes.
-                    ex = save.AddDataObject( XFileGuid.Mesh, string.Empty, Guid.Empty, ms1.ToArray() );
+                    meshData = save.AddDataObject( XFileGuid.Mesh, string.Empty, Guid.Empty, msMesh.ToArray() );
 
                     {
                         MemoryStream ms = new MemoryStream();
@@ -64,43 +64,43 @@ namespace Evtarel.Bvets.Converter
 
                             // Material list layout: material count, face count, then one material
                             // index per face, in the same order as Faces.
-                            XFileSaveData ex2 = ex.AddDataObject( XFileGuid.MeshMaterialList, string.Empty, Guid.Empty, ms.ToArray() );
+                            XFileSaveData materialListData = meshData.AddDataObject( XFileGuid.MeshMaterialList, string.Empty, Guid.Empty, ms.ToArray() );
 
                             // Materials
                             foreach ( MaterialData matdata in Materials )
                             {
-                                MemoryStream ms2 = new MemoryStream();
-                                BinaryWriter bw2 = new BinaryWriter( ms2 );
+                                MemoryStream msMaterial = new MemoryStream();
+                                BinaryWriter bwMaterial = new BinaryWriter( msMaterial );
                                 // Colour bytes 0..255 become floats 0..1, so a diffuse R of 255
                                 // writes 1.0 and 128 writes about 0.502.
-                                bw2.Write( matdata.Material.Diffuse.R / 255.0f );
-                                bw2.Write( matdata.Material.Diffuse.G / 255.0f );
-                                bw2.Write( matdata.Material.Diffuse.B / 255.0f );
-                                bw2.Write( matdata.Material.Diffuse.A / 255.0f );
+                                bwMaterial.Write( matdata.Material.Diffuse.R / 255.0f );
+                                bwMaterial.Write( matdata.Material.Diffuse.G / 255.0f );
+                                bwMaterial.Write( matdata.Material.Diffuse.B / 255.0f );
+                                bwMaterial.Write( matdata.Material.Diffuse.A / 255.0f );
                                 // Power goes between diffuse and specular, and specular and
                                 // emissive have no alpha; Ambient is never written.
-                                bw2.Write( matdata.Material.SpecularSharpness );
-                                bw2.Write( matdata.Material.Specular.R / 255.0f );
-                                bw2.Write( matdata.Material.Specular.G / 255.0f );
-                                bw2.Write( matdata.Material.Specular.B / 255.0f );
-                                bw2.Write( matdata.Material.Emissive.R / 255.0f );
-                                bw2.Write( matdata.Material.Emissive.G / 255.0f );
-                                bw2.Write( matdata.Material.Emissive.B / 255.0f );
+                                bwMaterial.Write( matdata.Material.SpecularSharpness );
+                                bwMaterial.Write( matdata.Material.Specular.R / 255.0f );
+                                bwMaterial.Write( matdata.Material.Specular.G / 255.0f );
+                                bwMaterial.Write( matdata.Material.Specular.B / 255.0f );
+                                bwMaterial.Write( matdata.Material.Emissive.R / 255.0f );
+                                bwMaterial.Write( matdata.Material.Emissive.G / 255.0f );
+                                bwMaterial.Write( matdata.Material.Emissive.B / 255.0f );
 
                                 // Each material is nested in the material list, so its position in
                                 // Materials is the index faces refer to.
-                                XFileSaveData ex3 = ex2.AddDataObject( XFileGuid.Material, string.Empty, Guid.Empty, ms2.ToArray() );
+                                XFileSaveData materialData = materialListData.AddDataObject( XFileGuid.Material, string.Empty, Guid.Empty, msMaterial.ToArray() );
 
                                 // A material with a null or empty texture name gets no texture
                                 // block.
                                 if ( matdata.TextureFile != null && matdata.TextureFile != string.Empty )
                                 {
-                                    MemoryStream ms3 = new MemoryStream();
-                                    BinaryWriter bw3 = new BinaryWriter( ms3 );
+                                    MemoryStream msTexture = new MemoryStream();
+                                    BinaryWriter bwTexture = new BinaryWriter( msTexture );
                                     // The name is written as ASCII bytes ending in a zero byte;
                                     // non-ASCII characters become '?'.
-                                    bw3.Write( System.Text.Encoding.ASCII.GetBytes( matdata.TextureFile + '\0' ) );
-                                    ex3.AddDataObject( XFileGuid.TextureFilename, string.Empty, Guid.Empty, ms3.ToArray() );
+                                    bwTexture.Write( System.Text.Encoding.ASCII.GetBytes( matdata.TextureFile + '\0' ) );
+                                    materialData.AddDataObject( XFileGuid.TextureFilename, string.Empty, Guid.Empty, msTexture.ToArray() );
                                 }
                             }
 
@@ -117,7 +117,7 @@ namespace Evtarel.Bvets.Converter
                                         bwUv.Write( vertex.Tu );
                                         bwUv.Write( vertex.Tv );
                                     }
-                                    ex.AddDataObject( XFileGuid.MeshTextureCoords, string.Empty, Guid.Empty, msUv.ToArray() );
+                                    meshData.AddDataObject( XFileGuid.MeshTextureCoords, string.Empty, Guid.Empty, msUv.ToArray() );
                                 }
                             }
 
@@ -142,7 +142,7 @@ namespace Evtarel.Bvets.Converter
                                         foreach ( int nindex in face.NormalIndexes )
                                             bwNormal.Write( nindex );
                                     }
-                                    ex.AddDataObject( XFileGuid.MeshNormals, string.Empty, Guid.Empty, msNormal.ToArray() );
+                                    meshData.AddDataObject( XFileGuid.MeshNormals, string.Empty, Guid.Empty, msNormal.ToArray() );
                                 }
                             }
 
@@ -194,15 +194,15 @@ namespace Evtarel.Bvets.Converter
         /// <summary>
         /// The normal indexes start as zeros, one per vertex, so every corner refers to normal 0.
         /// </summary>
-        public FaceData( params int[] indexex )
+        public FaceData( params int[] indexes )
         {
-            this.VertexIndexes = indexex;
-            this.NormalIndexes = new int[indexex.Length];
+            this.VertexIndexes = indexes;
+            this.NormalIndexes = new int[indexes.Length];
         }
-        public FaceData( int[] vertexIndexex, int[] normalIndexex )
+        public FaceData( int[] vertexIndexes, int[] normalIndexes )
         {
-            this.VertexIndexes = vertexIndexex;
-            this.NormalIndexes = normalIndexex;
+            this.VertexIndexes = vertexIndexes;
+            this.NormalIndexes = normalIndexes;
         }
     }
 }

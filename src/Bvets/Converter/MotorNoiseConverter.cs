@@ -216,8 +216,8 @@ namespace Evtarel.Bvets.Converter
 					using (BinaryReader bin = new BinaryReader(fs))
 					{
 						// ヘッダチェック
-						char[] red = bin.ReadChars(4);
-						string str = new string(red); // char → string
+						char[] chunkId = bin.ReadChars(4);
+						string str = new string(chunkId); // char → string
 						if (str != "RIFF")
 						{
 							throw new System.Exception("The file is not a valid wave file.");
@@ -226,8 +226,8 @@ namespace Evtarel.Bvets.Converter
 						bin.ReadBytes(4); //ファイルサイズの読み飛ばし
 
 						// ヘッダチェック
-						red = bin.ReadChars(8);
-						str = new string(red); // char → string
+						chunkId = bin.ReadChars(8);
+						str = new string(chunkId); // char → string
 						if (str != "WAVEfmt ")
 						{
 							throw new System.Exception("The file is not a valid wave file.");
@@ -306,7 +306,7 @@ namespace Evtarel.Bvets.Converter
 								buffer += ",";
 							}
 						}
-						sw.WriteLine(((float)MotorNoiseConverter.dv * i).ToString(this.invc) + buffer);
+						sw.WriteLine((MotorNoiseConverter.dv * i).ToString(this.invc) + buffer);
 					}
 				}
 			}
@@ -349,7 +349,7 @@ namespace Evtarel.Bvets.Converter
 									buffer += ",0";
 								}
 							}
-							sw.WriteLine(((float)MotorNoiseConverter.dv * i).ToString(this.invc) + buffer);
+							sw.WriteLine((MotorNoiseConverter.dv * i).ToString(this.invc) + buffer);
 						}
 					}
 				}

@@ -23,29 +23,29 @@ namespace Evtarel.Bvets.Converter
             var = vr;
         }
 
-        public void Parse(string sel)
+        public void Parse(string statement)
         {
-            m_statement = sel;
+            m_statement = statement;
             while (true)
             {
                 // Names end at '(', '.', a space or '='. With none of these left, the rest of the
                 // string is the last method name.
-                int index = sel.IndexOfAny(anyOf);
+                int index = statement.IndexOfAny(anyOf);
                 Method method = new Method(var);
 
                 if (index == -1)
                 {
-                    method.MethodName = sel.ToLower();
+                    method.MethodName = statement.ToLower();
                     Add(method);
                     return;
                 }
 
-                method.MethodName = sel.Substring(0, index).ToLower();
-                string element = sel.Substring(index);
+                method.MethodName = statement.Substring(0, index).ToLower();
+                string element = statement.Substring(index);
                 if (element.Substring(0, 1) == ".")
                 {
                     Add(method);
-                    sel = element.Substring(1).TrimStart();
+                    statement = element.Substring(1).TrimStart();
                     continue;
                 }
 
@@ -89,13 +89,13 @@ namespace Evtarel.Bvets.Converter
                         }
                         if (element.Substring(index + 1, 1) == ".")
                         {
-                            sel = element.Substring(index + 2).TrimStart();
+                            statement = element.Substring(index + 2).TrimStart();
                         }
                         else
                         {
                             // The leading space sends the text after ')' to the default case,
                             // where it is parsed as the parameters of an unnamed method.
-                            sel = " " + element.Substring(index + 1);
+                            statement = " " + element.Substring(index + 1);
                         }
                         continue;
                     default:
@@ -110,7 +110,7 @@ namespace Evtarel.Bvets.Converter
     public class Method
     {
         private string m_name = "";
-        char[] m_periods = new char[] { ';', '(' };
+        char[] m_separators = new char[] { ';', '(' };
         private ParameterList m_params;
 
         public string MethodName
@@ -132,13 +132,13 @@ namespace Evtarel.Bvets.Converter
         {
             int nFrom = 0;
             int nIndex = 0;
-            while ((nIndex = s.IndexOfAny(m_periods, nIndex)) != -1)
+            while ((nIndex = s.IndexOfAny(m_separators, nIndex)) != -1)
             {
                 if (s.Substring(nIndex, 1) == "(")
                 {
-                    int noe = BracketFinder.findBracket(s, nIndex);
-                    if (noe == -1) break;
-                    nIndex = noe + 1;
+                    int closeIndex = BracketFinder.findBracket(s, nIndex);
+                    if (closeIndex == -1) break;
+                    nIndex = closeIndex + 1;
                 }
                 else
                 {

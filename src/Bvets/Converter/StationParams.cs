@@ -2,7 +2,7 @@ namespace Evtarel.Bvets.Converter
 {
     public class StationParams
     {
-        const float rideOnSpeed = (float)3 / 150000;
+        const float rideOnSpeed = 3f / 150000;
         public string Name;
         public int ArrivalTime;
         public int DepartureTime;
@@ -63,10 +63,10 @@ namespace Evtarel.Bvets.Converter
 
             // Stopping time beyond 15000 counts toward ride-off time; below that it adds nothing,
             // since the difference is clamped at zero.
-            float temp = System.Math.Max(stoppingTime - 15000, 0);
+            float excessStoppingTime = System.Math.Max(stoppingTime - 15000, 0);
             // Ride-off time is a third of the boarding-rate time plus that excess, and is never
             // negative.
-            RideoffTime = (int)System.Math.Max(((passengerOld - passenger) / rideOnSpeed + temp) / 3, 0);
+            RideoffTime = (int)System.Math.Max(((passengerOld - passenger) / rideOnSpeed + excessStoppingTime) / 3, 0);
             float temp2 = System.Math.Min(System.Math.Max((passengerOld + (passenger - rideOnSpeed * stoppingTime) * 2) / 3, 0), passenger);
             DoorReopen = System.Math.Min((passenger - temp2) / 2, 0.5f);
             // Door stuck time is zero unless the passenger rate is above 2. For example, a rate of

@@ -224,7 +224,7 @@ namespace Evtarel.Bvets.Converter
 					// coordinate.
 					for (int i = 0; i <= backgroundFaceCount; i++)
 					{
-						float rotateP = 1f * i / 24;
+						float rotateP = 1f * i / backgroundFaceCount;
 
 						var pos = Vector3.TransformCoordinate(new Vector3(0, 0, radius), Matrix.RotationY(2 * (float)Math.PI * rotateP));
 
@@ -237,7 +237,7 @@ namespace Evtarel.Bvets.Converter
 
 					for (int i = 0; i < backgroundFaceCount; i++)
 					{
-						float rotateP = 1f * i / 24;
+						float rotateP = 1f * i / backgroundFaceCount;
 
 						// Normals point inward, toward the viewer at the centre.
 						var normal = Vector3.TransformCoordinate(new Vector3(0, 0, -1), Matrix.RotationY(2 * (float)Math.PI * rotateP));
@@ -276,31 +276,31 @@ namespace Evtarel.Bvets.Converter
 			// Each row lists which of the five lamp positions exist for the built-in signal type
 			// with the same index in serials; a false slot stays null in the list and is written
 			// as an empty field.
-			bool[] buildings0 = { true,  false, false, false, true };
-			bool[] buildings1 = { true,  false, true,  true,  true };
-			bool[] buildings2 = { true,  false, true,  false, false };
-			bool[] buildings3 = { true,  false, true,  false, true };
-			bool[] buildings4 = { true,  true,  true,  false, true };
-			bool[] buildings5 = { true,  true,  true,  true,  true };
-			bool[] buildings6 = { true,  true,  false, false, true };
+			bool[] lamps0 = { true,  false, false, false, true };
+			bool[] lamps1 = { true,  false, true,  true,  true };
+			bool[] lamps2 = { true,  false, true,  false, false };
+			bool[] lamps3 = { true,  false, true,  false, true };
+			bool[] lamps4 = { true,  true,  true,  false, true };
+			bool[] lamps5 = { true,  true,  true,  true,  true };
+			bool[] lamps6 = { true,  true,  false, false, true };
 
-			bool[][] buildings = { buildings0,
-								   buildings1,
-								   buildings2,
-								   buildings3,
-								   buildings4,
-								   buildings5,
-								   buildings6 };
+			bool[][] lamps = { lamps0,
+								   lamps1,
+								   lamps2,
+								   lamps3,
+								   lamps4,
+								   lamps5,
+								   lamps6 };
 			
 			string[] serials = { "2", "4yg", "2", "3", "4yy", "5", "rep" };
 
 			for (int objectIndex = 0; objectIndex < serials.Length; objectIndex++)
 			{
 				var sign = new Signs();
-				sign.LightList = new string[buildings[objectIndex].Length];
-				for (int lampIndex = 0; lampIndex < buildings[objectIndex].Length; lampIndex++)
+				sign.LightList = new string[lamps[objectIndex].Length];
+				for (int lampIndex = 0; lampIndex < lamps[objectIndex].Length; lampIndex++)
 				{
-					if (buildings[objectIndex][lampIndex])
+					if (lamps[objectIndex][lampIndex])
 					{
 						var keyValuePair = StructureList.Add(string.Empty,
 							Path.Combine(DefaultDirectory, "Signal" + serials[objectIndex] + lampIndex + ".x"));
@@ -311,10 +311,10 @@ namespace Evtarel.Bvets.Converter
 				// Index 6 is "rep", which has only lights.
 				if (objectIndex < 6) //rep はグレアなし
 				{
-					sign.GlareList = new string[buildings[objectIndex].Length];
-					for (int lampIndex = 0; lampIndex < buildings[objectIndex].Length; lampIndex++)
+					sign.GlareList = new string[lamps[objectIndex].Length];
+					for (int lampIndex = 0; lampIndex < lamps[objectIndex].Length; lampIndex++)
 					{
-						if (buildings[objectIndex][lampIndex])
+						if (lamps[objectIndex][lampIndex])
 						{
 							var keyValuePair = StructureList.Add(string.Empty,
 								Path.Combine(DefaultDirectory, "Glare" + serials[objectIndex] + lampIndex + ".x"));
@@ -379,7 +379,7 @@ namespace Evtarel.Bvets.Converter
 
 			var srcDir = Path.GetDirectoryName(srcXFileName);
 			var destXRelDir = Path.GetDirectoryName(srcXRelPath);
-			var ESCdestXRelDir = Parser.Escape(Path.GetDirectoryName(srcXRelPath));
+			var escapedDestXRelDir = Parser.Escape(Path.GetDirectoryName(srcXRelPath));
 
 			// Lamp bitmaps are probed as <model>0.bmp to <model>255.bmp; indices without a bitmap
 			// stay null.
@@ -404,12 +404,12 @@ namespace Evtarel.Bvets.Converter
 
 					if (File.Exists(Parser.CombinePath(srcDir, bitmapFileName)))
 					{
-						var ESCed = Parser.Escape(bitmapFileNameWOExt);
-						var modelValuePair = StructureList.Add(string.Empty, Parser.CombinePath(ESCdestXRelDir, ESCed + ".x"));
+						var escapedBitmapName = Parser.Escape(bitmapFileNameWOExt);
+						var modelValuePair = StructureList.Add(string.Empty, Parser.CombinePath(escapedDestXRelDir, escapedBitmapName + ".x"));
 						internalNames[lampIndex] = modelValuePair.Key;
 
 						var texKeyValuePair = TextureList.Add(Parser.CombinePath(destXRelDir, bitmapFileName),
-							Parser.CombinePath(ESCdestXRelDir, ESCed + ".png"));
+							Parser.CombinePath(escapedDestXRelDir, escapedBitmapName + ".png"));
 						// Black is the transparent colour for signal lamp textures.
 						texKeyValuePair.Value.Color = Color.Black;
 
@@ -483,16 +483,16 @@ namespace Evtarel.Bvets.Converter
 					
 					foreach (var material in materials)
 					{
-						var material1 = EvnoLia.XfileParser.write_template(ref meshMaterialList, material);
+						var destMaterial = EvnoLia.XfileParser.write_template(ref meshMaterialList, material);
 
-						var filens = EvnoLia.XfileParser.find_template(material, XFileGuid.TextureFilename);
+						var textureFilenames = EvnoLia.XfileParser.find_template(material, XFileGuid.TextureFilename);
 
 						//ないやつもいる
-						if (filens.Length > 0)
+						if (textureFilenames.Length > 0)
 						{
-							var graphicsStream = filens[0].Lock();
+							var graphicsStream = textureFilenames[0].Lock();
 							var textureFilename = graphicsStream.Read(false); //終端文字 \0 がついてくる。
-							filens[0].Unlock();
+							textureFilenames[0].Unlock();
 
 							// Strips the trailing \0 returned with the string.
 							textureFilename = textureFilename.Remove(textureFilename.Length - 1);
@@ -516,7 +516,7 @@ namespace Evtarel.Bvets.Converter
 							// TextureFilename template expects.
 							w.Write(Encoding.ASCII.GetBytes(Path.GetFileName(keyValuePair.Value.DestinationPath) + '\0'));
 
-							material1.AddDataObject(XFileGuid.TextureFilename, string.Empty, Guid.Empty, stream.ToArray());
+							destMaterial.AddDataObject(XFileGuid.TextureFilename, string.Empty, Guid.Empty, stream.ToArray());
 						}
 					}
 				}

@@ -14,15 +14,15 @@ namespace Evtarel.Bvets.Converter
                 return string.Empty;
             }
 
-            string name_e = Path.GetFileNameWithoutExtension(path);
+            string name = Path.GetFileNameWithoutExtension(path);
             // アルファパターンを表す場合はファイル名にマスクカラーを付加
             if (transparentColor.A != 0)
             {
-                int rgb_val = transparentColor.ToArgb() & 0xffffff;
-                name_e += "_" + ((rgb_val != 0) ? rgb_val.ToString("X6") : "0");
+                int rgb = transparentColor.ToArgb() & 0xffffff;
+                name += "_" + ((rgb != 0) ? rgb.ToString("X6") : "0");
             }
             // ここまでの規則にあてはめて、出力ファイル名を返す。
-            return name_e + ".png";
+            return name + ".png";
         }
 
         // 第二引数は、変換後のファイル名を含むフルパス
@@ -62,10 +62,10 @@ namespace Evtarel.Bvets.Converter
                 }
 
                 // 出力先にファイルを生成する。
-                string sd = Path.GetDirectoryName(destinationPath);
-                if (!Directory.Exists(sd))
+                string directory = Path.GetDirectoryName(destinationPath);
+                if (!Directory.Exists(directory))
                 {
-                    Directory.CreateDirectory(sd);
+                    Directory.CreateDirectory(directory);
                 }
                 argbBitmap.Save(destinationPath.Replace('\\', Path.DirectorySeparatorChar), ImageFormat.Png);
             }

@@ -16,19 +16,19 @@ namespace Evtarel.Bvets.Converter
             refFullPath = srcXFullPath;
             manager = new XFileManager();
             manager.RegisterDefaultTemplates();
-            XFile mesgFile = manager.FromFile(srcXFullPath);
-            manager.RegisterXFileTemplates(mesgFile);
+            XFile xFile = manager.FromFile(srcXFullPath);
+            manager.RegisterXFileTemplates(xFile);
             // Only top-level Mesh objects are kept. The file object is released once they are
             // found.
-            mesh = XfileParser.find_template(mesgFile, XFileGuid.Mesh);
-            mesgFile.Dispose();
+            mesh = XfileParser.find_template(xFile, XFileGuid.Mesh);
+            xFile.Dispose();
         }
         public void WriteToFile(string dstXFullPath, string pngFile)
         {
-            string sd = Path.GetDirectoryName(dstXFullPath);
-            if (!Directory.Exists(sd))
+            string directory = Path.GetDirectoryName(dstXFullPath);
+            if (!Directory.Exists(directory))
             {
-                Directory.CreateDirectory(sd);
+                Directory.CreateDirectory(directory);
             }
 
             XFileSaveObject save_file = manager.CreateSaveObject(dstXFullPath, XFileFormat.Text);

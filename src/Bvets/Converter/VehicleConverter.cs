@@ -14,8 +14,8 @@ namespace Evtarel.Bvets.Converter
 	{
 		private const float gravity = 9.80665f;  //[m/s2]
 		private const float meanMu = 0.16f;      //[-]
-		private const float inatiaFactorM = 1.1f;     //[-]
-		private const float inatiaFactorT = 1.05f;
+		private const float inertiaFactorM = 1.1f;     //[-]
+		private const float inertiaFactorT = 1.05f;
 
 		private IAppendText form;
 		/// <summary>
@@ -70,12 +70,12 @@ namespace Evtarel.Bvets.Converter
 			NotchConverter notch = new NotchConverter(form);
 			notch.Convert(Spec, outDirectory);
 
-			MotorNoiseConverter notcNois = new MotorNoiseConverter(form);
-			notcNois.Convert(Spec, outDirectory, "Sound.cfg");
+			MotorNoiseConverter motorNoise = new MotorNoiseConverter(form);
+			motorNoise.Convert(Spec, outDirectory, "Sound.cfg");
 
 			// An ats.cfg in the source folder supplies the plugin path from its first line;
 			// without it, a bundled DLL is copied in.
-			string atsFile = readAtscdg(Parser.CombinePath(refDirectory, "ats.cfg"), outDirectory);
+			string atsFile = readAtsCfg(Parser.CombinePath(refDirectory, "ats.cfg"), outDirectory);
 
 			writeVehicle(vehicleFile, atsFile);
 		}
@@ -107,7 +107,7 @@ namespace Evtarel.Bvets.Converter
 			}
 		}
 
-		private string readAtscdg(string refFilePath, string outDirectory)
+		private string readAtsCfg(string refFilePath, string outDirectory)
 		{
 			form.AddProgress("Read ATS config " + refFilePath);
 			if (File.Exists(refFilePath))
@@ -419,7 +419,7 @@ namespace Evtarel.Bvets.Converter
 					// Uses braking force = mass × deceleration with inertia factors of 1.1 for
 					// motor cars and 1.05 for trailers; 3.6 converts km/h/s to m/s², and the
 					// result is divided by the total car count, meanMu and the service pressure.
-					sw.WriteLine("PistonArea = " + (Spec.Deceleration * ((Spec.WeightM * inatiaFactorM) * Spec.CarsM + (Spec.WeightT * inatiaFactorT) * Spec.CarsT) /
+					sw.WriteLine("PistonArea = " + (Spec.Deceleration * ((Spec.WeightM * inertiaFactorM) * Spec.CarsM + (Spec.WeightT * inertiaFactorT) * Spec.CarsT) /
 													((Spec.CarsM + Spec.CarsT) * 3.6f * meanMu * Spec.PresSvc)).ToString(invc));
 
 					sw.WriteLine("[Compressor]");

@@ -110,14 +110,14 @@ namespace Evtarel.Bvets.Converter
 
                 #region Ats
                 sw.WriteLine("[Ats]");
-                string[] counterName = new string[] { "Ats", "AtsCnt", "Ding", "Eb", "ToAtc", "ToAts", "Halt", "Passage" };
+                string[] atsSoundNames = new string[] { "Ats", "AtsCnt", "Ding", "Eb", "ToAtc", "ToAts", "Halt", "Passage" };
                 string standardDirectory = Path.Combine(Application.StartupPath, "Vehicle");
 
-                // The key is the position in counterName, so reordering the array changes which
+                // The key is the position in atsSoundNames, so reordering the array changes which
                 // sound each index gets.
-                for (int i = 0; i < counterName.Length; i++)
+                for (int i = 0; i < atsSoundNames.Length; i++)
                 {
-                    string wavFileName = counterName[i] + ".wav";
+                    string wavFileName = atsSoundNames[i] + ".wav";
                     if (File.Exists(Parser.CombinePath(directory, wavFileName)))
                     {
                         sw.WriteLine(i.ToString() + " = " + wavFileName);
@@ -130,12 +130,12 @@ namespace Evtarel.Bvets.Converter
                         string srcPath = Path.Combine(standardDirectory, wavFileName);
                         if (File.Exists(srcPath))
                         {
-                            string diststandardDirectoryName = Path.Combine(directory, defaultDirectoryName);
-                            if (!Directory.Exists(diststandardDirectoryName))
+                            string destDefaultDirectory = Path.Combine(directory, defaultDirectoryName);
+                            if (!Directory.Exists(destDefaultDirectory))
                             {
-                                Directory.CreateDirectory(diststandardDirectoryName);
+                                Directory.CreateDirectory(destDefaultDirectory);
                             }
-                            File.Copy(srcPath, Path.Combine(diststandardDirectoryName, wavFileName), true);
+                            File.Copy(srcPath, Path.Combine(destDefaultDirectory, wavFileName), true);
                             sw.WriteLine(i.ToString() + " = " + defaultDirectoryName + Path.DirectorySeparatorChar + wavFileName);
                         }
                     }

@@ -14,40 +14,40 @@ namespace Evtarel.Bvets.Parsing
             return filename + extension;
         }
 
-        public static string SplitLeft( string string1, string string2 )
+        public static string SplitLeft( string text, string separator )
         {
             // Matching ignores case, but the cut is made in the original string, so its casing is
             // kept.
-            int index = string1.ToLower().IndexOf( string2.ToLower() );
+            int index = text.ToLower().IndexOf( separator.ToLower() );
             if ( index == -1 )
-                return string1;
-            return string1.Substring( 0, index );
+                return text;
+            return text.Substring( 0, index );
         }
 
-        public static string LastSplitLeft( string string1, string string2 )
+        public static string LastSplitLeft( string text, string separator )
         {
-            int index = string1.ToLower().LastIndexOf( string2.ToLower() );
+            int index = text.ToLower().LastIndexOf( separator.ToLower() );
             // With no match this returns "", the opposite of SplitLeft.
             if ( index == -1 )
                 return "";
-            return string1.Substring( 0, index );
+            return text.Substring( 0, index );
         }
 
-        public static string SplitRight( string string1, string string2 )
+        public static string SplitRight( string text, string separator )
         {
-            int index = string1.ToLower().IndexOf( string2.ToLower() );
+            int index = text.ToLower().IndexOf( separator.ToLower() );
             if ( index == -1 )
                 return "";
-            return string1.Substring( index + string2.Length );
+            return text.Substring( index + separator.Length );
         }
 
-        public static string LastSplitRight( string string1, string string2 )
+        public static string LastSplitRight( string text, string separator )
         {
-            int index = string1.ToLower().LastIndexOf( string2.ToLower() );
+            int index = text.ToLower().LastIndexOf( separator.ToLower() );
             // With no match the whole string is returned, the opposite of SplitRight.
             if ( index == -1 )
-                return string1;
-            return string1.Substring( index + string2.Length );
+                return text;
+            return text.Substring( index + separator.Length );
         }
 
         public static string ExtractStatement( string s )
@@ -77,16 +77,16 @@ namespace Evtarel.Bvets.Parsing
             SplitStatement( Statement, out Command, out Value, "=" );
         }
 
-        public static int CountString( string string1, string string2 )
+        public static int CountString( string text, string value )
         {
             // Starting at minus the length makes the first search begin at 0; each later search
             // starts after the last match, so matches never overlap.
-            int index = -string2.Length;
+            int index = -value.Length;
             int count = 0;
             while ( true )
             {
                 // Unlike SplitLeft, this search is case-sensitive.
-                index = string1.IndexOf( string2, index + string2.Length );
+                index = text.IndexOf( value, index + value.Length );
                 if ( index == -1 )
                     break;
                 count++;
