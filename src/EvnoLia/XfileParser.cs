@@ -37,7 +37,7 @@ namespace EvnoLia
             return lstRet.ToArray();
         }
 
-        // xvof_save_object :    保存先のオブジェクト
+        // xof_save_object :    保存先のオブジェクト
         // xof_parent_data :     保存元のオブジェクト
         public static XFileSaveData write_template(
             ref XFileSaveObject xof_save_object,

@@ -71,18 +71,18 @@ namespace EvnoLia
             if (xf_ary_texture.Length > 0)
             {
               GraphicsStream gs_texture = xf_ary_texture[0].Lock();
-              string tt = gs_texture.Read(false);
+              string texture_name = gs_texture.Read(false);
               xf_ary_texture[0].Unlock();
               //最後に存在する\0を削除する
-              tt = tt.Remove(tt.Length - 1);
-              string mixtr = Parser.CombinePath(Path.GetDirectoryName(source_full_path_and_name), tt);
+              texture_name = texture_name.Remove(texture_name.Length - 1);
+              string texture_path = Parser.CombinePath(Path.GetDirectoryName(source_full_path_and_name), texture_name);
 
               // Black is made transparent in every texture converted here.
-              string d = convert_texture_file(mixtr, destination_directory, Color.Black);
+              string png_name = convert_texture_file(texture_path, destination_directory, Color.Black);
 
               // The PNG name, whatever its length, is written with a terminator as the material's
               // new texture file name.
-              material_save.AddDataObject(XFileGuid.TextureFilename, string.Empty, Guid.Empty, System.Text.Encoding.ASCII.GetBytes(d + '\0'));
+              material_save.AddDataObject(XFileGuid.TextureFilename, string.Empty, Guid.Empty, System.Text.Encoding.ASCII.GetBytes(png_name + '\0'));
             }
           }
         }

@@ -261,10 +261,10 @@ namespace Evtarel.Bve.Converter
             // Tail of the route: section and pre-train statements are placed 600 m beyond the last
             // stop's end, so the train does not run into a closed section there.
             writter.CurrentDistance = lastStopDist + 600;
-            int[] arr1 = new int[1];
+            int[] endSignals = new int[1];
             // Four sections with a single 0 aspect are opened so that signals still referring back
             // through sections have entries to count.
-            for (int i = 0; i < 4; i++) { writeSection(arr1); }
+            for (int i = 0; i < 4; i++) { writeSection(endSignals); }
             // With no PreTrain command at all, a pass at time 0 is written after the end, which
             // keeps the preceding train out of the way.
             if (preTrainTimeMax < 0)
@@ -284,7 +284,7 @@ namespace Evtarel.Bve.Converter
             // One final section is placed one metre after the pre-train statement so that it comes
             // after it when the sorting writer orders by distance.
             writter.CurrentDistance = lastStopDist + 602;
-            writeSection(arr1);// 後処理
+            writeSection(endSignals);// 後処理
             // ファイルの出力
             writter.WriteToFile(outPath);
         }
@@ -436,8 +436,8 @@ namespace Evtarel.Bve.Converter
                     // The route's root is taken to be the part before the last "\railway" in the
                     // lower-cased path. When no Ats.cfg sits in the vehicle folder, default ATS
                     // beacons are written at stops.
-                    string trackD = Evtarel.Parse.Parser.LastSplitLeft(refFilePath.ToLower(), Path.DirectorySeparatorChar + "railway");
-                    string atsPath = Path.Combine(trackD, "Train" + Path.DirectorySeparatorChar + vehicleName + Path.DirectorySeparatorChar + "Ats.cfg");
+                    string routeDirectory = Evtarel.Parse.Parser.LastSplitLeft(refFilePath.ToLower(), Path.DirectorySeparatorChar + "railway");
+                    string atsPath = Path.Combine(routeDirectory, "Train" + Path.DirectorySeparatorChar + vehicleName + Path.DirectorySeparatorChar + "Ats.cfg");
                     defaultAts = !File.Exists(atsPath);
                     break;
                 default:
@@ -736,10 +736,10 @@ namespace Evtarel.Bve.Converter
             switch (methods[1].MethodName)
             {
                 case "pitch":
-                    float mm = param(methods[1].Params[0], 0f);
+                    float pitch = param(methods[1].Params[0], 0f);
                     writter.AddStatment(
                         "Legacy.Pitch({0});",
-                        mm.ToString(invc));
+                        pitch.ToString(invc));
                     break;
                 case "turn":
                     writter.AddStatment(
@@ -774,13 +774,13 @@ namespace Evtarel.Bve.Converter
                     break;
                 case "adhesion":
                     // The percentage is clamped to at least 0.1 and scaled so that 100 % equals
-                    // 0.26. The second value is 1/(300*ad), so 100 % gives about 0.0128. The lower
+                    // 0.26. The second value is 1/(300*adhesion), so 100 % gives about 0.0128. The lower
                     // bound keeps that division finite.
-                    float ad = param(methods[1].Params[0], 100, 0.1f, float.MaxValue)/100*0.26f;
+                    float adhesion = param(methods[1].Params[0], 100, 0.1f, float.MaxValue)/100*0.26f;
                     writter.AddStatment(
                         "Adhesion.Change({0}, 0, {1});",
-                        ad.ToString(invc),
-                        (1/(300*ad)).ToString(invc));
+                        adhesion.ToString(invc),
+                        (1/(300*adhesion)).ToString(invc));
                     break;
                 case "fog":
                     FogNode fog = lastFog.Copy();
@@ -961,14 +961,14 @@ namespace Evtarel.Bve.Converter
                     int limitL = param(methods[1].Params[1], 0, -1, 1);// 左: -1, 直線: 0, 右: 1
                     // The post type -1/0/1 is shifted to 0/1/2 to pick the L, centre or R variant
                     // of the begin mesh.
-                    int htm = param(methods[1].Params[2], 0, -1, 1) + 1;
-                    string[] cmb = { "L", "", "R" };
+                    int postType = param(methods[1].Params[2], 0, -1, 1) + 1;
+                    string[] postSides = { "L", "", "R" };
                     if (limitL != 0)//速度制限に供せられる場合
                     {
                         float limitX = 2.2f * limitL;
                         if (speedLimit > 0)
                         {
-                            writeFreeobj("SpeedlimBegin" + cmb[htm], 0, limitX, 0, 0);
+                            writeFreeobj("SpeedlimBegin" + postSides[postType], 0, limitX, 0, 0);
                             // Digits are placed from the least significant one, centred on the
                             // post. Example: 85 gives maxDigit = 1, with "5" at x+0.1 and "8" at
                             // x-0.1.
@@ -1071,18 +1071,18 @@ namespace Evtarel.Bve.Converter
                             "Rail" + mainRailIndex.ToString(invc), "Rail" + resNode.StructIndex.ToString(invc),
                             mainRailIndex);
                     }
-                    bool inputFlg = false;
+                    bool positionChanged = false;
                     if (methods[1].Params[2].Length != 0)
                     {
                         resNode.Y = param(methods[1].Params[2], 0f);
-                        inputFlg = true;
+                        positionChanged = true;
                     }
                     if (methods[1].Params[1].Length != 0)
                     {
                         resNode.X = param(methods[1].Params[1], 0f);
-                        inputFlg = true;
+                        positionChanged = true;
                     }
-                    if (inputFlg)
+                    if (positionChanged)
                     {
                         // If the last position was set more than 25 m ago, the old position is
                         // written again 25 m before the current point, so the track runs straight
@@ -1150,19 +1150,19 @@ namespace Evtarel.Bve.Converter
                     }
                     break;
                 case "railtype":
-                    int ope = param(methods[1].Params[0], 0, 0, 15);
-                    TrackNode lsh = this.lastRailNode[ope];
-                    lsh.StructIndex = param(methods[1].Params[1], 0, 0, 255);
-                    if (lsh.Visible)
+                    int typeRailIndex = param(methods[1].Params[0], 0, 0, 15);
+                    TrackNode typeNode = this.lastRailNode[typeRailIndex];
+                    typeNode.StructIndex = param(methods[1].Params[1], 0, 0, 255);
+                    if (typeNode.Visible)
                     {
                         writeRepeat0(
-                            "Rail" + ope, "Rail" + lsh.StructIndex,
-                            ope);
+                            "Rail" + typeRailIndex, "Rail" + typeNode.StructIndex,
+                            typeRailIndex);
                     }
 
                     // Only track 0 changes rolling and flange noise, looked up by the structure
                     // index through the Train.Run and Train.Flange tables.
-                    if (ope == 0)
+                    if (typeRailIndex == 0)
                     {
                         int pos = param(methods[1].Params[1], 0, 0, runIndexes.Length - 1);
                         writter.AddStatment(
@@ -1174,8 +1174,8 @@ namespace Evtarel.Bve.Converter
                     }
                     break;
                 case "railend":
-                    int lastWork = param(methods[1].Params[0], 0, 0, 15);
-                    TrackNode end = this.lastRailNode[lastWork];
+                    int endRailIndex = param(methods[1].Params[0], 0, 0, 15);
+                    TrackNode end = this.lastRailNode[endRailIndex];
                     TrackNode copyEnd = end.Copy();
                     end.Visible = false;
                     if (methods[1].Params[1].Length != 0)
@@ -1191,35 +1191,35 @@ namespace Evtarel.Bve.Converter
                     if (copyEnd.Distance >= 0 && copyEnd.Distance < (currentDistance - 25))
                     {
                         writter.CurrentDistance = (currentDistance - 25);
-                        writeTrack(lastWork, copyEnd.X, copyEnd.Y);
+                        writeTrack(endRailIndex, copyEnd.X, copyEnd.Y);
                         writter.CurrentDistance = currentDistance;
                     }
-                    writeTrack(lastWork, end.X, end.Y);
+                    writeTrack(endRailIndex, end.X, end.Y);
                     end.Distance = -1;
                     // Repeaters are only ended when the track was visible; pole, wall and dike
                     // states stay set so that a later RailStart can bring them back.
                     if (copyEnd.Visible)
                     {
-                        writeRepeatEnd("Rail" + lastWork.ToString(invc));
-                        if (lastPole[lastWork].Visible)
+                        writeRepeatEnd("Rail" + endRailIndex.ToString(invc));
+                        if (lastPole[endRailIndex].Visible)
                         {
-                            writeRepeatEnd("Pole" + lastWork.ToString(invc));
+                            writeRepeatEnd("Pole" + endRailIndex.ToString(invc));
                         }
-                        if (lastWallL[lastWork].Visible)
+                        if (lastWallL[endRailIndex].Visible)
                         {
-                            writeRepeatEnd("WallL" + lastWork.ToString(invc));
+                            writeRepeatEnd("WallL" + endRailIndex.ToString(invc));
                         }
-                        if (lastWallR[lastWork].Visible)
+                        if (lastWallR[endRailIndex].Visible)
                         {
-                            writeRepeatEnd("WallR" + lastWork.ToString(invc));
+                            writeRepeatEnd("WallR" + endRailIndex.ToString(invc));
                         }
-                        if (lastDikeL[lastWork].Visible)
+                        if (lastDikeL[endRailIndex].Visible)
                         {
-                            writeRepeatEnd("DikeL" + lastWork.ToString(invc));
+                            writeRepeatEnd("DikeL" + endRailIndex.ToString(invc));
                         }
-                        if (lastDikeR[lastWork].Visible)
+                        if (lastDikeR[endRailIndex].Visible)
                         {
-                            writeRepeatEnd("DikeR" + lastWork.ToString(invc));
+                            writeRepeatEnd("DikeR" + endRailIndex.ToString(invc));
                         }
                     }
                     if (System.Math.Sign(end.X) != System.Math.Sign(copyEnd.X)
@@ -1284,19 +1284,19 @@ namespace Evtarel.Bve.Converter
                     }
                     break;
                 case "wallend":
-                    int lastWallWork = param(methods[1].Params[0], 0, 0, 15);
-                    if (lastRailNode[lastWallWork].Visible
-                        && lastWallL[lastWallWork].Visible)
+                    int wallEndIndex = param(methods[1].Params[0], 0, 0, 15);
+                    if (lastRailNode[wallEndIndex].Visible
+                        && lastWallL[wallEndIndex].Visible)
                     {
-                        writeRepeatEnd("WallL" + lastWallWork.ToString(invc));
+                        writeRepeatEnd("WallL" + wallEndIndex.ToString(invc));
                     }
-                    lastWallL[lastWallWork].Visible = false;
-                    if (lastRailNode[lastWallWork].Visible
-                        && lastWallR[lastWallWork].Visible)
+                    lastWallL[wallEndIndex].Visible = false;
+                    if (lastRailNode[wallEndIndex].Visible
+                        && lastWallR[wallEndIndex].Visible)
                     {
-                        writeRepeatEnd("WallR" + lastWallWork.ToString(invc));
+                        writeRepeatEnd("WallR" + wallEndIndex.ToString(invc));
                     }
-                    lastWallR[lastWallWork].Visible = false;
+                    lastWallR[wallEndIndex].Visible = false;
                     break;
                 case "dike":
                     int mainDikeIndex = param(methods[1].Params[0], 0, 0, 15);
@@ -1348,19 +1348,19 @@ namespace Evtarel.Bve.Converter
                     }
                     break;
                 case "dikeend":
-                    int lastDikeWork = param(methods[1].Params[0], 0, 0, 15);
-                    if (lastRailNode[lastDikeWork].Visible
-                        && lastDikeL[lastDikeWork].Visible)
+                    int dikeEndIndex = param(methods[1].Params[0], 0, 0, 15);
+                    if (lastRailNode[dikeEndIndex].Visible
+                        && lastDikeL[dikeEndIndex].Visible)
                     {
-                        writeRepeatEnd("DikeL" + lastDikeWork.ToString(invc));
+                        writeRepeatEnd("DikeL" + dikeEndIndex.ToString(invc));
                     }
-                    lastDikeL[lastDikeWork].Visible = false;
-                    if (lastRailNode[lastDikeWork].Visible
-                        && lastDikeR[lastDikeWork].Visible)
+                    lastDikeL[dikeEndIndex].Visible = false;
+                    if (lastRailNode[dikeEndIndex].Visible
+                        && lastDikeR[dikeEndIndex].Visible)
                     {
-                        writeRepeatEnd("DikeR" + lastDikeWork.ToString(invc));
+                        writeRepeatEnd("DikeR" + dikeEndIndex.ToString(invc));
                     }
-                    lastDikeR[lastDikeWork].Visible = false;
+                    lastDikeR[dikeEndIndex].Visible = false;
                     break;
                 case "pole":
                     int mainPoleIndex = param(methods[1].Params[0], 0, 0, 15);
@@ -1402,13 +1402,13 @@ namespace Evtarel.Bve.Converter
                     }
                     break;
                 case "poleend":
-                    int lastPoleWork = param(methods[1].Params[0], 0, 0, 15);
-                    PoleNode poleEnd = lastPole[lastPoleWork];
+                    int poleEndIndex = param(methods[1].Params[0], 0, 0, 15);
+                    PoleNode poleEnd = lastPole[poleEndIndex];
                     if (!poleEnd.Visible)
                     {
                         break;
                     }
-                    writeRepeatEnd("Pole" + lastPoleWork.ToString(invc));
+                    writeRepeatEnd("Pole" + poleEndIndex.ToString(invc));
                     poleEnd.Visible = false;
                     break;
                 case "form":
@@ -1658,9 +1658,9 @@ namespace Evtarel.Bve.Converter
         {
             // Values outside 0..255 fall back to dflt with a warning. 255 maps to exactly 1; every
             // other value is divided by 256, so 128 becomes 0.5.
-            float ffhValue = param(s, dflt, 0, 255);
-            if (ffhValue >= 255) { return 1; }
-            return ffhValue / 256;
+            float value = param(s, dflt, 0, 255);
+            if (value >= 255) { return 1; }
+            return value / 256;
         }
 
         /// <summary>

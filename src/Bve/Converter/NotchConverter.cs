@@ -162,7 +162,7 @@ namespace Evtarel.Bve.Converter
 							}
 							else if (v <= curve.V2)
 							{
-								ampParam = (float)1;
+								ampParam = 1;
 							}
 							else
 							{
@@ -242,7 +242,7 @@ namespace Evtarel.Bve.Converter
 							}
 							else
 							{
-								parAmp = (float)1;
+								parAmp = 1;
 							}
 						}
 						else

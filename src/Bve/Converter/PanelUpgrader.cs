@@ -205,14 +205,14 @@ namespace Evtarel.Bve.Converter {
 			// keeps its own, and DrawImage still draws the image at its size in pixels.
 			if (img.HorizontalResolution > 0) dest.SetResolution(img.HorizontalResolution, img.VerticalResolution);
 
-			Graphics tar = Graphics.FromImage(dest);
+			Graphics graphics = Graphics.FromImage(dest);
 			// The pure blue fill marks every pixel that the image does not cover as transparent.
 			// The same blue is the TransparentColor written to the panel file.
-			tar.Clear(Color.FromArgb(0, 0, 255));
+			graphics.Clear(Color.FromArgb(0, 0, 255));
 			// ECentering is used as 0 or 1. With Center, a 100x80 image placed at (200, 150) gets
 			// its top-left corner at (150, 110). With None, it lands at (200, 150).
-			tar.DrawImage(img, x - (int)centering * img.Width / 2, y - (int)centering * img.Height / 2);
-			tar.Dispose();
+			graphics.DrawImage(img, x - (int)centering * img.Width / 2, y - (int)centering * img.Height / 2);
+			graphics.Dispose();
 
 			IntPtr _HDC = CreateCompatibleDC(hdc);
 			IntPtr hBitmap = dest.GetHbitmap();
@@ -269,38 +269,38 @@ namespace Evtarel.Bve.Converter {
 						// i counts source lines for warnings. It is bumped before each ReadLine,
 						// so it names the line just read.
 						int i = 1;
-						string parentheses = Parser.ExtractStatement(sr.ReadLine());
+						string line = Parser.ExtractStatement(sr.ReadLine());
 						string key, value;
 						string key2, val2;
 
-						// Each section loop exits with parentheses already holding the next
+						// Each section loop exits with line already holding the next
 						// header, or null at end of file. The outer switch then handles that line
 						// without reading again. Only the default branch reads the next line
 						// itself.
-						while (parentheses != null) {
-							switch (parentheses.ToLower()) {
+						while (line != null) {
+							switch (line.ToLower()) {
 								case "[view]":
 									// 視点
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatement(sr.ReadLine());
+										line = Parser.ExtractStatement(sr.ReadLine());
 
 										// A line starting with '[' ends the current section. Null
 										// means end of file.
-										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
+										if (line == null || line.Length >= 1 && line[0] == '[')
 											break;
 
-										if (parentheses.Length == 0)
+										if (line.Length == 0)
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatement(parentheses, out key, out value);
+										Parser.SplitStatement(line, out key, out value);
 										switch (key) {
 											case "pitch": // 傾きによる針移動補正
 												translationY = val(value);
 												break;
 											default:
-												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
+												form.AddWarning("Invalid syntax '" + line + "'", filename, i);
 												break;
 										}
 									}
@@ -310,16 +310,16 @@ namespace Evtarel.Bve.Converter {
 									// パネル
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatement(sr.ReadLine());
+										line = Parser.ExtractStatement(sr.ReadLine());
 
-										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
+										if (line == null || line.Length >= 1 && line[0] == '[')
 											break;
 
-										if (parentheses.Length == 0)
+										if (line.Length == 0)
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatement(parentheses, out key, out value);
+										Parser.SplitStatement(line, out key, out value);
 										switch (key) {
 											// Keys here are compared case-sensitively against the
 											// raw key from SplitStatement, while section headers
@@ -330,7 +330,7 @@ namespace Evtarel.Bve.Converter {
 												panel.picture = Image.FromFile(Path.Combine(directory, panel.filename));
 												break;
 											default:
-												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
+												form.AddWarning("Invalid syntax '" + line + "'", filename, i);
 												break;
 										}
 									}
@@ -349,9 +349,9 @@ namespace Evtarel.Bve.Converter {
 
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatement(sr.ReadLine());
+										line = Parser.ExtractStatement(sr.ReadLine());
 
-										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[') {
+										if (line == null || line.Length >= 1 && line[0] == '[') {
 											// Scaling happens only once the section ends, so a
 											// unit line may appear before or after
 											// maximum/minimum. For example, maximum 10 with unit
@@ -361,10 +361,10 @@ namespace Evtarel.Bve.Converter {
 											break;
 										}
 
-										if (parentheses.Length == 0)
+										if (line.Length == 0)
 											continue;
 
-										Parser.SplitStatement(parentheses, out key, out value);
+										Parser.SplitStatement(line, out key, out value);
 
 										// 「代入文」を解釈
 										switch (key) {
@@ -428,15 +428,15 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												// parentheses is never empty at this point, because
+												// line is never empty at this point, because
 												// empty lines were already skipped above.
-												if (parentheses.Length == 0)
+												if (line.Length == 0)
 													continue;
 
 												SNeedle need = new SNeedle();
 
 												// 「代入文」を解釈
-												switch (Parser.SplitLeft(parentheses, "=").TrimEnd(new char[] { }).ToLower()) {
+												switch (Parser.SplitLeft(line, "=").TrimEnd(new char[] { }).ToLower()) {
 													case "下針":
 													case "lowerhand":
 													case "lowerneedle":
@@ -450,7 +450,7 @@ namespace Evtarel.Bve.Converter {
 														break;
 
 													default:
-														form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
+														form.AddWarning("Invalid syntax '" + line + "'", filename, i);
 														break;
 												}
 
@@ -518,18 +518,18 @@ namespace Evtarel.Bve.Converter {
 									speedometer.zeropos = 60;
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatement(sr.ReadLine());
+										line = Parser.ExtractStatement(sr.ReadLine());
 
-										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
+										if (line == null || line.Length >= 1 && line[0] == '[')
 											break;
 
-										if (parentheses.Length == 0)
+										if (line.Length == 0)
 											continue;
 
 										// key2/val2 are used here, and value is copied for the
 										// center case so the shared SplitLeft/SplitRight lines can
 										// stay the same.
-										Parser.SplitStatement(parentheses, out key2, out val2);
+										Parser.SplitStatement(line, out key2, out val2);
 
 										// 「代入文」を解釈
 										switch (key2) {
@@ -595,7 +595,7 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
+												form.AddWarning("Invalid syntax '" + line + "'", filename, i);
 												break;
 										}
 									}
@@ -605,15 +605,15 @@ namespace Evtarel.Bve.Converter {
 								case "[pilotlamp]":
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatement(sr.ReadLine());
-										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
+										line = Parser.ExtractStatement(sr.ReadLine());
+										if (line == null || line.Length >= 1 && line[0] == '[')
 											break;
 
-										if (parentheses.Length == 0)
+										if (line.Length == 0)
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatement(parentheses, out key, out value);
+										Parser.SplitStatement(line, out key, out value);
 										switch (key) {
 											case "点灯":
 											case "turnon":
@@ -637,7 +637,7 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
+												form.AddWarning("Invalid syntax '" + line + "'", filename, i);
 												break;
 										}
 									}
@@ -647,15 +647,15 @@ namespace Evtarel.Bve.Converter {
 								case "[watch]":
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatement(sr.ReadLine());
-										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
+										line = Parser.ExtractStatement(sr.ReadLine());
+										if (line == null || line.Length >= 1 && line[0] == '[')
 											break;
 
-										if (parentheses.Length == 0)
+										if (line.Length == 0)
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatement(parentheses, out key, out value);
+										Parser.SplitStatement(line, out key, out value);
 										switch (key) {
 											case "背景":
 											case "background":
@@ -674,7 +674,7 @@ namespace Evtarel.Bve.Converter {
 											case "半径":
 											case "radius":
 												// 半径
-												watch.rad = (int)val(Parser.SplitRight(parentheses, "="));
+												watch.rad = (int)val(Parser.SplitRight(line, "="));
 												break;
 
 											case "針":
@@ -685,7 +685,7 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
+												form.AddWarning("Invalid syntax '" + line + "'", filename, i);
 												break;
 										}
 									}
@@ -695,15 +695,15 @@ namespace Evtarel.Bve.Converter {
 									// ブレーキ段表示装置
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatement(sr.ReadLine());
-										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
+										line = Parser.ExtractStatement(sr.ReadLine());
+										if (line == null || line.Length >= 1 && line[0] == '[')
 											break;
 
-										if (parentheses.Length == 0)
+										if (line.Length == 0)
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatement(parentheses, out key, out value);
+										Parser.SplitStatement(line, out key, out value);
 										switch (key) {
 											case "image":
 												brakeIndicator.filename = Parser.AddExtension(value, ".bmp");
@@ -720,7 +720,7 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
+												form.AddWarning("Invalid syntax '" + line + "'", filename, i);
 												break;
 										}
 									}
@@ -730,15 +730,15 @@ namespace Evtarel.Bve.Converter {
 									// デジタル数字
 									while (true) {
 										i++;
-										parentheses = Parser.ExtractStatement(sr.ReadLine());
-										if (parentheses == null || parentheses.Length >= 1 && parentheses[0] == '[')
+										line = Parser.ExtractStatement(sr.ReadLine());
+										if (line == null || line.Length >= 1 && line[0] == '[')
 											break;
 
-										if (parentheses.Length == 0)
+										if (line.Length == 0)
 											continue;
 
 										// 「代入文」を解釈
-										Parser.SplitStatement(parentheses, out key, out value);
+										Parser.SplitStatement(line, out key, out value);
 										switch (key) {
 											case "number":
 												digitNum.filename = Parser.AddExtension(value, ".bmp");
@@ -756,7 +756,7 @@ namespace Evtarel.Bve.Converter {
 												break;
 
 											default:
-												form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
+												form.AddWarning("Invalid syntax '" + line + "'", filename, i);
 												break;
 										}
 									}
@@ -766,12 +766,12 @@ namespace Evtarel.Bve.Converter {
 								// bracketed headers raise a warning.
 								default:
 									// 不明な行
-									if (parentheses.Length >= 1 && parentheses[0] == '[') {
-										form.AddWarning("Invalid syntax '" + parentheses + "'", filename, i);
+									if (line.Length >= 1 && line[0] == '[') {
+										form.AddWarning("Invalid syntax '" + line + "'", filename, i);
 									}
 
 									i++;
-									parentheses = Parser.ExtractStatement(sr.ReadLine());
+									line = Parser.ExtractStatement(sr.ReadLine());
 
 									break;
 							}
@@ -808,22 +808,22 @@ namespace Evtarel.Bve.Converter {
 
 			Bitmap imgDest = new Bitmap(wdest, hdest);
 			if (imgSrc.HorizontalResolution > 0) imgDest.SetResolution(imgSrc.HorizontalResolution, imgSrc.VerticalResolution);
-			Graphics tar = Graphics.FromImage(imgDest);
-			tar.Clear(Color.FromArgb(0, 0, 255));
-			tar.DrawImage(imgSrc, 0, 0);
-			tar.Dispose();
+			Graphics graphics = Graphics.FromImage(imgDest);
+			graphics.Clear(Color.FromArgb(0, 0, 255));
+			graphics.DrawImage(imgSrc, 0, 0);
+			graphics.Dispose();
 
 			return imgDest;
 		}
 		/// <summary>
 		/// ブレーキ段を電制とブレーキ同士に分割
 		/// </summary>
-		private void TrBrakeI(leverIndicator bi, out Bitmap imgPower, out Bitmap imgBrake, int nothes) {
+		private void TrBrakeI(leverIndicator bi, out Bitmap imgPower, out Bitmap imgBrake, int notches) {
 			// The source strip holds one column per step, each Interval pixels wide. The first
 			// notches columns are power steps, and the rest are brake steps. For example, a width
 			// of 240, Interval 30 and notches 4 give 8 columns, so nBrake = 4 and nPower = 5.
-			int nBrake = bi.picture.Width / bi.Interval - nothes;
-			int nPower = nothes + 1;
+			int nBrake = bi.picture.Width / bi.Interval - notches;
+			int nPower = notches + 1;
 
 			// The output is a single vertical column of frames, each picture.Height tall. Both
 			// images share the padded column width.
@@ -843,7 +843,7 @@ namespace Evtarel.Bve.Converter {
 			for (int i = 0; i < nBrake; ++i) {
 				// Shifting the strip left by (i + notches) columns leaves brake column notches+i
 				// at x = 0 of the one-column line bitmap. That column becomes row i.
-				gline.DrawImage(bi.picture, (-i - nothes) * bi.Interval, 0);
+				gline.DrawImage(bi.picture, (-i - notches) * bi.Interval, 0);
 				img.DrawImage(line, 0, i * bi.picture.Height);
 			}
 			img.Dispose();
@@ -857,7 +857,7 @@ namespace Evtarel.Bve.Converter {
 			// steps are stacked in reverse order from the strip.
 			for (int i = 1; i < nPower; ++i) {
 				// Shifting by (i - notches) columns places column notches-i at x = 0.
-				gline.DrawImage(bi.picture, (i - nothes) * bi.Interval, 0);
+				gline.DrawImage(bi.picture, (i - notches) * bi.Interval, 0);
 				img2.DrawImage(line, 0, i * bi.picture.Height);
 			}
 			img2.Dispose();

@@ -20,9 +20,9 @@ namespace Evtarel.Bve.Converter
         /// <summary>
         /// 初期化
         /// </summary>
-        /// <param name="org"></param>
+        /// <param name="sourceRoutePath"></param>
         /// <param name="dir">csv出力ディレクトリ</param>
-        public ScenarioInfo(string org, string dir)
+        public ScenarioInfo(string sourceRoutePath, string dir)
         {
             this.RootDirectory = dir;
 
@@ -36,7 +36,7 @@ namespace Evtarel.Bve.Converter
             // The folders returned by Parser.LastSplitRight are joined with '-', then the map file
             // name is added. For example, a returned "a\b" with map "x.csv" gives "a-b-x". This
             // name is the per-scenario folder and also the scenario file name.
-            this.DirectoryName = Parser.LastSplitRight(Path.GetDirectoryName(org), Path.DirectorySeparatorChar + "route" + Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '-') + "-" + Path.GetFileNameWithoutExtension(org);
+            this.DirectoryName = Parser.LastSplitRight(Path.GetDirectoryName(sourceRoutePath), Path.DirectorySeparatorChar + "route" + Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '-') + "-" + Path.GetFileNameWithoutExtension(sourceRoutePath);
             this.MapFile = Path.Combine(this.DirectoryName, "Map.txt");
 
             this.SubDirectory = RootDirectory + this.DirectoryName + Path.DirectorySeparatorChar;

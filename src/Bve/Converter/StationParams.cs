@@ -107,10 +107,10 @@ namespace Evtarel.Bve.Converter{
 
 			// Only the part of the stop longer than 15000 adds to boarding time, e.g. 30000 gives
 			// 15000.
-			float tmp = Math.Max(stoppingTime - 15000, 0);
+			float excessStoppingTime = Math.Max(stoppingTime - 15000, 0);
 			// This goes negative when the rate rises. For example, 1.0 to 0.8 with a 30000 stop
 			// gives (10000 + 15000) / 3 = 8333.
-			RideoffTime = (int)(((passengerOld - passenger) / rideOnSpeed + tmp) / 3);
+			RideoffTime = (int)(((passengerOld - passenger) / rideOnSpeed + excessStoppingTime) / 3);
 
 			// This is held between 0 and the rate after the stop.
 			float closed = Math.Min(Math.Max((passengerOld + (passenger - rideOnSpeed * stoppingTime) * 2) / 3, 0), passenger);

@@ -24,11 +24,11 @@ namespace Evtarel.Bve.Converter
         /// <summary>
         /// Inertia factor of motorcar
         /// </summary>
-        private const float inatiaFactorM = 1.1f;
+        private const float inertiaFactorM = 1.1f;
         /// <summary>
         /// Inertia factor of trailer
         /// </summary>
-        private const float inatiaFactorT = 1.05f;
+        private const float inertiaFactorT = 1.05f;
 
         // Variant
 
@@ -98,8 +98,8 @@ namespace Evtarel.Bve.Converter
             {
                 // Only generated when the source train has no Sound.cfg; a copied one is left as
                 // it is. The flag passed is true only for brake transmission type 2.
-                var vSound = new VehicleSoundGenerator(form);
-                vSound.Generate(
+                var soundGen = new VehicleSoundGenerator(form);
+                soundGen.Generate(
                     outDirectory, 
                     "Sound.cfg", 
                     Spec.BrakeTransmission == 2);
@@ -111,9 +111,9 @@ namespace Evtarel.Bve.Converter
                 // Only run when the source train has no Panel2.cfg; it reads the copied Panel.cfg
                 // from the output folder and needs the power notch count already read from
                 // train.dat.
-                using (var vPanel = new PanelUpgrader(form))
+                using (var panUp = new PanelUpgrader(form))
                 {
-                    vPanel.Convert(
+                    panUp.Convert(
                         outDirectory, 
                         "Panel.cfg",
                         "Panel2.cfg", 
@@ -127,16 +127,16 @@ namespace Evtarel.Bve.Converter
                 Path.Combine(outDirectory, "Parameters.txt"));
 
             // Create Notch json
-            var NotchCon = new NotchConverter(form);
+            var notch = new NotchConverter(form);
             // Depends on readTraindat having filled Spec; called after writeParameters but reads
             // only Spec.
-            NotchCon.Convert(this.Spec, outDirectory);
+            notch.Convert(this.Spec, outDirectory);
 
             // Create MotorNoise json
-            var NoiseCon = new MotorNoiseConverter(form);
+            var motorNoise = new MotorNoiseConverter(form);
             // The sound file name is passed in lower case; on Windows this matches the Sound.cfg
             // above because file names are not case sensitive.
-            NoiseCon.Convert(this.Spec, outDirectory, "sound.cfg");
+            motorNoise.Convert(this.Spec, outDirectory, "sound.cfg");
 
             // Set Ats
             string atsPath = this.readAtscdg(
@@ -331,10 +331,10 @@ namespace Evtarel.Bve.Converter
                     // mass, divided by the car count, 3.6, mean mu and service pressure. With 0
                     // cars or a service pressure of 0 the result is a float infinity or NaN and is
                     // written as such.
-                    float Dece = Spec.Deceleration * 
-                        (Spec.WeightM * inatiaFactorM * 
+                    float pistonArea = Spec.Deceleration * 
+                        (Spec.WeightM * inertiaFactorM * 
                         Spec.CarsM + 
-                        Spec.WeightT * inatiaFactorT * Spec.CarsT) / 
+                        Spec.WeightT * inertiaFactorT * Spec.CarsT) / 
                         ((Spec.CarsM + Spec.CarsT) * 3.6f * 
                         meanMu * Spec.PresSvc);
 
@@ -355,7 +355,7 @@ namespace Evtarel.Bve.Converter
                             // for a ReleaseSpeed of 3.
                             sw.WriteLine("ReleaseSpeed = " + (Spec.ReleaseSpeed * 10 / 
                                 (float)Math.Sqrt(gravity * 2.5f)).ToString(invc));
-                            sw.WriteLine("PistonArea = " + Dece.ToString(invc));
+                            sw.WriteLine("PistonArea = " + pistonArea.ToString(invc));
 
                             break;
 
@@ -379,7 +379,7 @@ namespace Evtarel.Bve.Converter
                             // at 1.25 times it; the [Sap] section below uses the unscaled values.
                             sw.WriteLine("ApplySpeed = " + (ApplySpeed * 4).ToString(invc));
                             sw.WriteLine("ReleaseSpeed = " + (ReleaseSpeed * 1.25f).ToString(invc));
-                            sw.WriteLine("PistonArea = " + Dece.ToString(invc));
+                            sw.WriteLine("PistonArea = " + pistonArea.ToString(invc));
 
                             sw.WriteLine("[Sap]");
                             sw.WriteLine("ApplySpeed = " + ApplySpeed.ToString(invc));

@@ -9,7 +9,7 @@ namespace Evtarel.Bve.RouteParse
 	{
 		private ParameterList m_params;
 		private string m_name = "";
-      private char[] m_periods = new char[] { ';', '(' };
+      private char[] m_separators = new char[] { ';', '(' };
 
       /// <summary>
       /// インスタンスを初期化する。
@@ -46,7 +46,7 @@ namespace Evtarel.Bve.RouteParse
          int location = 0;
          while (true)
          {
-            location = s.IndexOfAny(this.m_periods, location);
+            location = s.IndexOfAny(this.m_separators, location);
             if (location == -1) break;
             if (s.Substring(location, 1) == "(")
             {

@@ -35,18 +35,18 @@ namespace Evtarel.Bve.RouteParse
       /// <summary>
 		/// 分析してMethodのコレクションを作成する。Lowerで設定される。
 		/// </summary>
-		public void Parse(string sel)
+		public void Parse(string statement)
       {
-         this.m_statement = sel;
-			Method m;
+         this.m_statement = statement;
+			Method method;
 
 			while (true)
 			{
 				// 次の区切り文字を探す。
-				int ii = sel.IndexOfAny(this.anyOf);
+				int index = statement.IndexOfAny(this.anyOf);
 
 				// ------------ 新たなインスタンスを生成するのはここで良い。
-				m = new Method(this.var);
+				method = new Method(this.var);
 
 				// 分析
 				// メソッド名(;で区切られたパラメータ1;パラメータ2...).次のメソッド名(...)
@@ -55,53 +55,53 @@ namespace Evtarel.Bve.RouteParse
 				// メソッド名 パラメータ .次のメソッド名が存在しない！
 
 				// 区切りが見つからない。もしあるなら、終わった後.次のメソッド...を探す。
-				if (ii == -1)
+				if (index == -1)
 				{
-					m.MethodName = sel.ToLower();
-					this.Add(m);
+					method.MethodName = statement.ToLower();
+					this.Add(method);
 					break;
 				}
 
 				// 区切りが存在する。
-				m.MethodName = sel.Substring(0, ii).ToLower();
-				string s = sel.Substring(ii);
+				method.MethodName = statement.Substring(0, index).ToLower();
+				string element = statement.Substring(index);
                
             
 				// 単なる.区切り。パラメータ無し
-				if (s.Substring(0, 1) == ".")
+				if (element.Substring(0, 1) == ".")
 				{
-					this.Add(m);
+					this.Add(method);
 
 					// A bare '.' adds the method with no parameters and moves on to the text after
 					// the dot.
-					sel = s.Substring(1).TrimStart();
+					statement = element.Substring(1).TrimStart();
 					continue;
 				}
 
 				// (区切り
-				s = s.TrimStart();
+				element = element.TrimStart();
 				// Trailing spaces end the statement.
-				if (s.Length == 0)
+				if (element.Length == 0)
 				{
-					if (m.MethodName != string.Empty) this.Add(m);
+					if (method.MethodName != string.Empty) this.Add(method);
 					return;
 				}
-				switch (s.Substring(0, 1))
+				switch (element.Substring(0, 1))
 				{
 					// =代入値
 					case "=":
 						// "name = value" is stored as the method name followed by a separate "="
 						// method that holds the value. Nothing after the '=' is parsed as another
 						// method.
-						if (m.MethodName != string.Empty)
+						if (method.MethodName != string.Empty)
 						{
-							this.Add(m);
-							m = new Method(this.var);
+							this.Add(method);
+							method = new Method(this.var);
 						}
 
-						m.MethodName = "=";
-						m.ParseParams(s.Substring(1));
-						this.Add(m);
+						method.MethodName = "=";
+						method.ParseParams(element.Substring(1));
+						this.Add(method);
 						return;
 
 					// (パラメータ)
@@ -109,36 +109,36 @@ namespace Evtarel.Bve.RouteParse
 
 						// (が(でないか検査する。パラメータの中に(が存在する以上有り得る。)
 						// 対象となるものは"(", ")"
-						int loc = BracketFinder.findBracket(s, 0);
+						int loc = BracketFinder.findBracket(element, 0);
 
 						// ()が対応していない。強制終了
 						if (loc == -1)
 						{
 							// If the brackets never close, everything after '(' becomes the
 							// parameters and parsing stops.
-							m.ParseParams(s.Substring(1));
-							this.Add(m);
+							method.ParseParams(element.Substring(1));
+							this.Add(method);
                      return;
 						}
 
 						// ()間をパラメータとして解析。
-						m.ParseParams(s.Substring(1, loc - 1));
-						this.Add(m);
+						method.ParseParams(element.Substring(1, loc - 1));
+						this.Add(method);
 
 						// これ以降に格納するメソッドが無ければ終了。
-						if (loc == s.Length - 1) return;
+						if (loc == element.Length - 1) return;
 
 						// ()の次に.が来たら、次のメソッド名に行く。
-						if (s.Substring(loc + 1, 1) == ".")
+						if (element.Substring(loc + 1, 1) == ".")
 						{
-							sel = s.Substring(loc + 2).TrimStart();
+							statement = element.Substring(loc + 2).TrimStart();
 						}
 						else
 						{
                      // A leading space is added so that the next pass finds a delimiter at index
                      // 0. The method it produces therefore has an empty name and takes the
                      // following text as its parameters.
-                     sel = " " + s.Substring(loc + 1);
+                     statement = " " + element.Substring(loc + 1);
                   }
 						continue;
 
@@ -146,8 +146,8 @@ namespace Evtarel.Bve.RouteParse
 					default:
 						// A space-separated value ends the statement, and all the remaining text
 						// becomes its parameters.
-						m.ParseParams(s);
-						this.Add(m);
+						method.ParseParams(element);
+						this.Add(method);
 						return;
 				}
 			}

@@ -48,13 +48,13 @@ namespace Evtarel.Bve.RouteParse
                         p = bi + 1;
                         continue; // 次の$を探しに切り替え
                      case "rnd":
-                        int a = int.Parse(m.Params[0]);
-                        int c = int.Parse(m.Params[1]);
-                        // The upper bound is passed as c + 1, so b is included. For example,
+                        int start = int.Parse(m.Params[0]);
+                        int end = int.Parse(m.Params[1]);
+                        // The upper bound is passed as end + 1, so end is included. For example,
                         // $rnd(1;3) yields 1, 2 or 3.
-                        int k = random.Next(a, c + 1);
+                        int rand = random.Next(start, end + 1);
 
-                        s += k.ToString();
+                        s += rand.ToString();
                         p = bi + 1;
                         continue;
                      case "chr":

@@ -19,10 +19,10 @@ namespace Evtarel.Bvets.Converter
         {
             int ret = start;
             int depth = 0;
-            char[] c = new char[] { ')', '(' };
+            char[] brackets = new char[] { ')', '(' };
             while (true)
             {
-                ret = text.IndexOfAny(c, ret);
+                ret = text.IndexOfAny(brackets, ret);
                 if (ret == -1) return ret;
                 switch (text.Substring(ret, 1))
                 {
