@@ -1258,10 +1258,10 @@ namespace Evtarel.Bvets.Converter
 				case "wall":
 					{
 						Int32 rwt_track_index = param(methods[1].Params[0], 0, 0, 15);
-						Int32 rwt_in = param(methods[1].Params[1], 0, -1, 1);
+						Int32 rwt_side = param(methods[1].Params[1], 0, -1, 1);
 						// -1 means left only, 1 right only, 0 both. A side not chosen is switched
 						// off if it was on.
-						if (rwt_in <= 0)
+						if (rwt_side <= 0)
 						{
 							lastWallL[rwt_track_index].Visible = true;
 							lastWallL[rwt_track_index].StructureId = param(methods[1].Params[2], 0, 0, 255);
@@ -1275,7 +1275,7 @@ namespace Evtarel.Bvets.Converter
 							lastWallL[rwt_track_index].Visible = false;
 							if (lastRailNode[rwt_track_index].Visible != false) writeRepeatEnd("WallL" + rwt_track_index.ToString(invc));
 						}
-						if (rwt_in >= 0)
+						if (rwt_side >= 0)
 						{
 							lastWallR[rwt_track_index].Visible = true;
 							lastWallR[rwt_track_index].StructureId = param(methods[1].Params[2], 0, 0, 255);
@@ -1299,8 +1299,8 @@ namespace Evtarel.Bvets.Converter
 
 				case "dike":
 					Int32 rdt_track_index = param(methods[1].Params[0], 0, 0, 15);
-					Int32 rdt_in = param(methods[1].Params[1], 0, -1, 1);
-					if (rdt_in <= 0)
+					Int32 rdt_side = param(methods[1].Params[1], 0, -1, 1);
+					if (rdt_side <= 0)
 					{
 						lastDikeL[rdt_track_index].Visible = true;
 						lastDikeL[rdt_track_index].StructureId = param(methods[1].Params[2], 0, 0, 255);
@@ -1312,7 +1312,7 @@ namespace Evtarel.Bvets.Converter
 						lastDikeL[rdt_track_index].Visible = false;
 						if (lastRailNode[rdt_track_index].Visible != false) writeRepeatEnd("DikeL" + rdt_track_index.ToString(invc));
 					}
-					if (rdt_in >= 0)
+					if (rdt_side >= 0)
 					{
 						lastDikeR[rdt_track_index].Visible = true;
 						lastDikeR[rdt_track_index].StructureId = param(methods[1].Params[2], 0, 0, 255);
@@ -1367,58 +1367,58 @@ namespace Evtarel.Bvets.Converter
 					break;
 				case "form":
 					Int32 rft_track_index = param(methods[1].Params[0], 0, 0, 15);
-					Int32 rft_in;
+					Int32 rft_side;
 					switch (methods[1].Params[1].ToLower())
 					{
 						case "l":
-							rft_in = -1; in_index = 0; break;
+							rft_side = -1; in_index = 0; break;
 						case "r":
-							rft_in = 1; in_index = 0; break;
+							rft_side = 1; in_index = 0; break;
 						default:
 							in_index = param(methods[1].Params[1], 1, 1, 15);
 							// A numeric second parameter names the other track. The side comes
 							// from the sign of the X difference, and equal X counts as the right
 							// side.
-							rft_in = Math.Sign(lastRailNode[in_index].X - lastRailNode[rft_track_index].X); break;
+							rft_side = Math.Sign(lastRailNode[in_index].X - lastRailNode[rft_track_index].X); break;
 					}
-					Int32 rft_kw = param(methods[1].Params[3], 0, 0, 255);
-					String structureName = (rft_in >= 0 ? keysFormR[rft_kw] : keysFormL[rft_kw]);
+					Int32 rft_k_form = param(methods[1].Params[3], 0, 0, 255);
+					String structureName = (rft_side >= 0 ? keysFormR[rft_k_form] : keysFormL[rft_k_form]);
 					writePut0(structureName, rft_track_index);
-					structureName = (rft_in >= 0 ? keysFormCR[rft_kw] : keysFormCL[rft_kw]);
+					structureName = (rft_side >= 0 ? keysFormCR[rft_k_form] : keysFormCL[rft_k_form]);
 					if (in_index != 0) writeFill(structureName, rft_track_index, in_index);
 					else writePut0(structureName, rft_track_index);
 					if (in_index != 0)
 					{
-						structureName = (rft_in >= 0 ? keysFormL[rft_kw] : keysFormR[rft_kw]);
+						structureName = (rft_side >= 0 ? keysFormL[rft_k_form] : keysFormR[rft_k_form]);
 						writePut0(structureName, in_index);
 					}
 					Int32 rft_k_roof = param(methods[1].Params[2], 0, 0, 255);
 					if (rft_k_roof == 0) break;
-					structureName = (rft_in >= 0 ? keysRoofR[rft_k_roof] : keysRoofL[rft_k_roof]);
+					structureName = (rft_side >= 0 ? keysRoofR[rft_k_roof] : keysRoofL[rft_k_roof]);
 					writePut0(structureName, rft_track_index);
-					structureName = (rft_in >= 0 ? keysRoofCR[rft_k_roof] : keysRoofCL[rft_k_roof]);
+					structureName = (rft_side >= 0 ? keysRoofCR[rft_k_roof] : keysRoofCL[rft_k_roof]);
 					if (in_index != 0) writeFill(structureName, rft_track_index, in_index);
 					else writePut0(structureName, rft_track_index);
 					if (in_index == 0) break;
-					structureName = (rft_in >= 0 ? keysRoofL[rft_k_roof] : keysRoofR[rft_k_roof]);
+					structureName = (rft_side >= 0 ? keysRoofL[rft_k_roof] : keysRoofR[rft_k_roof]);
 					writePut0(structureName, in_index);
 					break;
 				case "crack":
 					Int32 rbt_track_index = param(methods[1].Params[0], 0, 0, 15);
-					Int32 rbt_in = param(methods[1].Params[1], 0, 0, 15);
+					Int32 rbt_track_index2 = param(methods[1].Params[1], 0, 0, 15);
 					// Nothing is drawn when either track is hidden.
-					if (lastRailNode[rbt_track_index].Visible == false || lastRailNode[rbt_in].Visible == false) break;
+					if (lastRailNode[rbt_track_index].Visible == false || lastRailNode[rbt_track_index2].Visible == false) break;
 					// When the second track is 0, the pair is swapped so track 0 is always the
 					// first argument. The left/right choice then compares against it.
-					if (rbt_in == 0)
+					if (rbt_track_index2 == 0)
 					{
 						Int32 swap_int = rbt_track_index;
-						rbt_track_index = rbt_in;
-						rbt_in = swap_int;
+						rbt_track_index = rbt_track_index2;
+						rbt_track_index2 = swap_int;
 					}
 					Int32 rbt_k_crack = param(methods[1].Params[2], 0, 0, 255);
-					String structureName2 = (lastRailNode[rbt_in].X >= lastRailNode[rbt_track_index].X ? keysCrackR[rbt_k_crack] : keysCrackL[rbt_k_crack]);
-					writeFill(structureName2, rbt_track_index, rbt_in);
+					String structureName2 = (lastRailNode[rbt_track_index2].X >= lastRailNode[rbt_track_index].X ? keysCrackR[rbt_k_crack] : keysCrackL[rbt_k_crack]);
+					writeFill(structureName2, rbt_track_index, rbt_track_index2);
 					break;
 				case "ground":
 					Int32[] ptns = groundPtn[param(methods[1].Params[0], 0, 0, groundPtn.Length - 1)];
